@@ -1,0 +1,15 @@
+using System;
+using MELSARIX.ExamApp.Mobile.Constants;
+using Xamarin.Forms;
+
+namespace MELSARIX.ExamApp.Mobile.Converters
+{
+    /// <summary>
+    /// Chooses which part of a date and time value is shown.
+    /// </summary>
+    public enum DateTimeFormat
+    {
+        DateOnly,
+        TimeOnly
+    }
+}
