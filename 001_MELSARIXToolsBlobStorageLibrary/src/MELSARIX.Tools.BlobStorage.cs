@@ -513,7 +513,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
         /// <param name="mimeType">Mandatory: The mime-type as a string.</param>
         /// <param name="metaData">Optional: A dictionary with metadata for the blobItem.</param>
         /// <returns>True and an empty text if the upload succeeded - False and the error text if not.</returns>
-        public async Task<(bool result, string errorText)> AddBlobDetailAsync(string containerName, string name, byte[] data, string mimeType, Dictionary<string, string> metaData = null)
+        public async Task<(bool Result, string StatusMessage)> AddBlobDetailAsync(string containerName, string name, byte[] data, string mimeType, Dictionary<string, string> metaData = null)
         {
             // The log name is shared with AddBlobAsync, so log lines from both methods appear
             // under the same method name.

@@ -1,0 +1,9 @@
+using System.Net.Http;
+
+namespace MELSARIX.ExamApp.Mobile.Core.HttpClientProvider
+{
+    public interface IHttpClientProvider
+    {
+        HttpClient GetClient();
+    }
+}
