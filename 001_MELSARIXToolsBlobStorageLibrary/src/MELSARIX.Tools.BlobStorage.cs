@@ -442,7 +442,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 string errorText = $"Argument 'name' must be a valid blobItem name in function '{className}.{methodName}'.";
                 LogException(errorText, methodName);
                 LogEntry(methodName, "EXITED");
-                throw new ArgumentException(errorText, nameof(containerName));
+                throw new ArgumentException(errorText, nameof(name));
             }
             if (data == null || data.Length == 0)
             {
@@ -532,7 +532,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 string errorText = $"Argument 'name' must be a valid blobItem name in function '{className}.{methodName}'.";
                 LogException(errorText, methodName);
                 LogEntry(methodName, "EXITED");
-                throw new ArgumentException(errorText, nameof(containerName));
+                throw new ArgumentException(errorText, nameof(name));
             }
             if (data == null || data.Length == 0)
             {
