@@ -1,4 +1,5 @@
 // Stand-in for Prism.Core's BindableBase (Prism is not served): property change notification.
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -17,6 +18,17 @@ namespace Prism.Mvvm
             }
             storage = value;
             RaisePropertyChanged(propertyName);
+            return true;
+        }
+
+        /// <summary>Like SetProperty, and calls onChanged after the change is raised.</summary>
+        protected virtual bool SetProperty<T>(ref T storage, T value, Action onChanged, [CallerMemberName] string propertyName = null)
+        {
+            if (!SetProperty(ref storage, value, propertyName))
+            {
+                return false;
+            }
+            onChanged?.Invoke();
             return true;
         }
 
