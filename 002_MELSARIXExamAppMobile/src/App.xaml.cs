@@ -6,6 +6,7 @@ using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using MELSARIX.ExamApp.Mobile.Context;
+using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using MELSARIX.ExamApp.Mobile.PlatformServices;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;
 using Prism;
@@ -50,6 +51,9 @@ namespace MELSARIX.ExamApp.Mobile
             // Loads the merged style dictionaries before the first page is created, so that page
             // can resolve them.
             InitializeComponent();
+
+            // Old synchronized exams and their recordings are purged once at every start.
+            await Container.Resolve<IExamRepository>().DeleteOldExamsFromDb();
 
             await NavigationService.NavigateAsync("NavigationPage/ExamsOverviewMainPage");
         }

@@ -29,6 +29,7 @@ using MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOverview;
 using Prism.Ioc;
 using Prism.Plugin.Popups;
 using Prism.Unity;
+using Unity;
 using Unity.Microsoft.Logging;
 using Xamarin.Essentials.Implementation;
 using Xamarin.Essentials.Interfaces;

@@ -1,8 +1,25 @@
-// The device host's start; the rest of the host (App, the text screen and its commands) goes here.
+// The device host's start: `DeviceHost [--device FOLDER]` runs the app on a phone whose storage is
+// FOLDER (default: ./device), reads commands from standard input and prints the screen.
+using System;
+
 namespace DeviceHost
 {
     internal static class Program
     {
-        private static void Main() => FormsPlatform.Init();
+        private static void Main(string[] args)
+        {
+            int device = Array.IndexOf(args, "--device");
+            Host host = Host.Start(device >= 0 ? args[device + 1] : "device");
+            host.Screen();
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                if (line.Trim().Length > 0)
+                {
+                    Console.WriteLine($"> {line}");
+                    host.Execute(line);
+                }
+            }
+        }
     }
 }

@@ -31,6 +31,11 @@ namespace MELSARIX.ExamApp.Mobile.Context.Enums
         Oral = 4,
 
         /// <summary>
+        /// Timer module
+        /// </summary>
+        Timer = 5,
+
+        /// <summary>
         /// Value exam module
         /// </summary>
         Value = 6,

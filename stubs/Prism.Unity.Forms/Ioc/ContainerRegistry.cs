@@ -86,8 +86,10 @@ namespace Prism.Ioc
         {
             if (ViewModels.TryGetValue(view.GetType(), out Type viewModelType))
             {
+                var navigationService = new PageNavigationService(this, page);
+                view.SetValue(Navigation.Xaml.Navigation.NavigationServiceProperty, navigationService);
                 view.BindingContext = Container.Resolve(viewModelType,
-                    new DependencyOverride(typeof(INavigationService), new PageNavigationService(this, page)));
+                    new DependencyOverride(typeof(INavigationService), navigationService));
             }
             if (view is TabbedPage tabbedPage)
             {

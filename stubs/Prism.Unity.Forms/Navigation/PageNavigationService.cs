@@ -154,3 +154,15 @@ namespace Prism.Navigation
         }
     }
 }
+
+namespace Prism.Navigation.Xaml
+{
+    /// <summary>The navigation service bound to a page, for what goes back from outside the view model (the device's back button).</summary>
+    public static class Navigation
+    {
+        internal static readonly BindableProperty NavigationServiceProperty =
+            BindableProperty.CreateAttached("NavigationService", typeof(INavigationService), typeof(Navigation), null);
+
+        public static INavigationService GetNavigationService(Page page) => (INavigationService)page.GetValue(NavigationServiceProperty);
+    }
+}

@@ -1,5 +1,4 @@
 using MELSARIX.ExamApp.Mobile.Core.Authentication;
-using MELSARIX.ExamApp.Mobile.Core.Services.UserDialog;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using MELSARIX.ExamApp.Mobile.PlatformServices;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;

@@ -220,8 +220,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                     // still Finished.
                     if (!resync || exam.ExamStateID == (int)ExamState.Finished)
                     {
-                        Logger.LogError(ex, $"Failed to upload oral exam files for exam {exam.Number} ({exam.ExamID}). Exam is set to state {ExamState.Failed}.");
-                        exam.ExamStateID = (int)ExamState.Failed;
+                        Logger.LogError(ex, $"Failed to upload oral exam files for exam {exam.Number} ({exam.ExamID}). Exam is set to state {ExamState.NotSynchronized}.");
+                        exam.ExamStateID = (int)ExamState.NotSynchronized;
                         await this.examRepository.UpdateExam(exam);
                         isNotSynchronizedSet = true;
                     }
@@ -234,9 +234,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                 if (resync)
                 {
                     //set state to synced, if exam is not already synced
-                    if (exam.ExamStateID == (int)ExamState.Finished || exam.ExamStateID == (int)ExamState.Failed)
+                    if (exam.ExamStateID == (int)ExamState.Finished || exam.ExamStateID == (int)ExamState.NotSynchronized)
                     {
-                        exam.ExamStateID = (int)ExamState.SyncedToApp;
+                        exam.ExamStateID = (int)ExamState.Synchronized;
                     }
 
                     // A resync keeps the first synchronization time and fills it in only when none
@@ -248,7 +248,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                 }
                 else
                 {
-                    exam.ExamStateID = (int)ExamState.SyncedToApp;
+                    exam.ExamStateID = (int)ExamState.Synchronized;
                     exam.ExamSynchronized = DateTime.Now;
                     // Unlike a resync, a normal finish also ends the app access window at once.
                     exam.AccessUntil = DateTime.Now; //granted access on app ends immediately after exam processing or resync
@@ -416,13 +416,13 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                 }
 
                 //update exam state
-                if (selectedExam.ExamStateID == (int)ExamState.Finished || selectedExam.ExamStateID == (int)ExamState.Failed)
+                if (selectedExam.ExamStateID == (int)ExamState.Finished || selectedExam.ExamStateID == (int)ExamState.NotSynchronized)
                 {
                     Exam exam = await examRepository.GetExamById(selectedExam.ExamID);
-                    exam.ExamStateID = (int)ExamState.SyncedToApp;
+                    exam.ExamStateID = (int)ExamState.Synchronized;
                     exam.ExamSynchronized = DateTime.Now;
                     await examRepository.UpdateExam(exam);
-                    selectedExam.ExamStateID = (int)ExamState.SyncedToApp;
+                    selectedExam.ExamStateID = (int)ExamState.Synchronized;
                 }
 
                 List<OralExamFile> emptyOralExamFiles = selectedExam.OralExamFiles.Where(oef => oef.Payload == null).ToList();

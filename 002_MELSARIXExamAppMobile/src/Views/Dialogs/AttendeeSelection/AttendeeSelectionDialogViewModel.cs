@@ -1,15 +1,10 @@
 using Microsoft.Extensions.Logging;
-using MELSARIX.ExamApp.Mobile.Context.Database.EntityFramework.Repositories;
 using MELSARIX.ExamApp.Mobile.Context.Models;
-using MELSARIX.ExamApp.Mobile.Context.Services.ExamService.Model;
-using MELSARIX.ExamApp.Mobile.Core;
 using MELSARIX.ExamApp.Mobile.PlatformServices;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;
-using MELSARIX.ExamApp.Mobile.Views.Navigation;
 using Prism;
 using Prism.Commands;
 using Prism.Common;
-using Prism.Logging;
 using Prism.Navigation;
 using Prism.Services.Dialogs;
 using System;

@@ -1,6 +1,4 @@
 using System;
-using Essential.Interfaces;
-using MELSARIX.ExamApp.Mobile.Context.Context;
 using MELSARIX.ExamApp.Mobile.Events;
 using Prism.Events;
 using Prism.Navigation;

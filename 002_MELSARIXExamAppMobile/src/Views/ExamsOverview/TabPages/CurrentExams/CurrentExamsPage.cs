@@ -5,7 +5,6 @@ using MELSARIX.ExamApp.Mobile.Core.Authentication;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.SynchronizationLogs;
 using MELSARIX.ExamApp.Mobile.Core.Synchronization;
-using MELSARIX.ExamApp.Mobile.Helpers;
 using MELSARIX.ExamApp.Mobile.PlatformServices;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;
 using Prism.Commands;
@@ -512,12 +511,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                     }
                     catch (Exception ex)
                     {
-                        this.Logger.LogError(ex, $"Failed to upload oral exam files for exam {finishedExam.Number} ({finishedExam.ExamID}). Exam is set to state {ExamState.InProgress}.");
+                        this.Logger.LogError(ex, $"Failed to upload oral exam files for exam {finishedExam.Number} ({finishedExam.ExamID}). Exam is set to state {ExamState.NotSynchronized}.");
 
                         // A failed recording moves the exam back to InProgress and saves it before
                         // rethrowing. The Completed update at the end of this method is then never
                         // reached, so the exam is not closed with a recording still unsent.
-                        finishedExam.ExamStateID = (int)ExamState.InProgress;
+                        finishedExam.ExamStateID = (int)ExamState.NotSynchronized;
                         await this.examRepository.UpdateExam(finishedExam);
 
                         await PageUtilities.GetCurrentPage(Application.Current.MainPage).DisplayAlert(
@@ -553,7 +552,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
             // This point is reached only when the exam data and every pending recording uploaded
             // without an exception. Setting AccessUntil to now closes access to the exam at the
             // moment it is synchronized.
-            finishedExam.ExamStateID = (int)ExamState.Completed;
+            finishedExam.ExamStateID = (int)ExamState.Synchronized;
             finishedExam.ExamSynchronized = DateTime.Now;
             finishedExam.AccessUntil = DateTime.Now;
             await this.examRepository.UpdateExam(finishedExam);

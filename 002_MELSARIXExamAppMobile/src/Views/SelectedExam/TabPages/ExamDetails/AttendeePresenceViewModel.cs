@@ -1,3 +1,4 @@
+using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using Prism.Mvvm;
 
@@ -14,7 +15,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             Attendee = attendee;
             // A null attendee makes the left side null, which differs from the enum value, so the
             // attendee starts as present.
-            IsPresent = Attendee?.PresenceStateID != (int)PresenceState.SansReponse;
+            IsPresent = Attendee?.PresenceStateID != (int)PresenceState.NoShow;
         }
 
         public bool IsPresent

@@ -9,7 +9,6 @@ using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.OralExamFiles;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Protocols;
 using MELSARIX.ExamApp.Mobile.PlatformServices;
-using MELSARIX.ExamApp.Mobile.Services;
 using MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling;
 using MELSARIX.ExamApp.Mobile.Events;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;
@@ -479,7 +478,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
             // entry is written last.
             this.OralExamFileCompletionTimer(audioFile);
 
-            await CreateAndSaveProtocolEntry(ProtocolState.PlayOralExam, audioFile);
+            await CreateAndSaveProtocolEntry(ProtocolState.Start, audioFile);
         }
 
         /// <summary>
@@ -498,7 +497,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
 
             audioFile.ElapsedTime = 0;
 
-            await CreateAndSaveProtocolEntry(ProtocolState.PlayOralExamStop, audioFile);
+            await CreateAndSaveProtocolEntry(ProtocolState.Stop, audioFile);
         }
 
         /// <summary>
@@ -719,7 +718,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
             var protocol = new Protocol
             {
                 ExamID = oralExamFile.ExamID,
-                ExamModule = Context.Enums.Module.OralExamFileSelectionPage,
+                ExamModule = Context.Enums.Module.Oral,
                 ProtocolDate = DateTime.Now,
                 FileName = oralExamFile.Filename,
                 Username = authenticationService.UserAuthenticationContext.UserPrincipalName,

@@ -221,7 +221,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
                 // Changing the time while the timer runs logs a fresh start with the new duration.
                 // The running Device timer keeps ticking against the new TimeLeft.
                 if (TimerIsRunning)
-                    await AddProtocolEntry(ProtocolState.TimerStarted, TotalDuration, TimeLeft);
+                    await AddProtocolEntry(ProtocolState.Start, TotalDuration, TimeLeft);
             }
             else
                 await TimeTapped();
@@ -236,7 +236,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
 
             if (this.TimeLeft > 0)
             {
-                await AddProtocolEntry(ProtocolState.TimerStarted, TotalDuration, TimeLeft);
+                await AddProtocolEntry(ProtocolState.Start, TotalDuration, TimeLeft);
                 StartTimer();
             }
         }
@@ -273,7 +273,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
 
                             // The tick callback is synchronous, so the protocol write runs on a
                             // pool thread and is not awaited.
-                            Task.Run(async () => await AddProtocolEntry(ProtocolState.TimerStopped, timerDuration, timerCurrentTime));
+                            Task.Run(async () => await AddProtocolEntry(ProtocolState.Stop, timerDuration, timerCurrentTime));
                         }
                     }
                     // Returning false ends the Device timer. A stop that sets TimeLeft to 0 makes
@@ -297,7 +297,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
             this.EndTimeVisible = false;
             this.TimerIsRunning = false;
 
-            await AddProtocolEntry(ProtocolState.TimerStopped, endedDuration, endedCurrentTime);
+            await AddProtocolEntry(ProtocolState.Stop, endedDuration, endedCurrentTime);
         }
 
         private void StartTimerSignal()
@@ -340,11 +340,11 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
 
             switch (protocolState)
             {
-                case ProtocolState.TimerStarted:
+                case ProtocolState.Start:
                     // Durations are kept in milliseconds and logged in whole seconds.
                     protocol.Message = $"Timer with duration {timerDuration / 1000}s started.";
                     break;
-                case ProtocolState.TimerStopped:
+                case ProtocolState.Stop:
                     protocol.Message = $"Timer with duration {timerDuration / 1000}s stopped at time {timerCurrentTime / 1000}s.";
                     break;
                 // Only timer start and stop are logged. Other states write no entry.

@@ -232,7 +232,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 
 			// Both conditions are needed. A submitted exam never unlocks, and an unsubmitted one
 			// stays locked until its access time.
-			if (SelectedExam.ExamStateID < (int)ExamState.Submitted && SelectedExam.AccessDate <= DateTime.Now)
+			if (SelectedExam.ExamStateID < (int)ExamState.Finished && SelectedExam.AccessDate <= DateTime.Now)
 			{
 				IsFullyAccessible = true;
 				IsFinishButtonVisible = true;
@@ -247,7 +247,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 				InitializePlayer();
 			}
 
-			if (SelectedExam.ExamStateID >= (int)ExamState.Submitted)
+			if (SelectedExam.ExamStateID >= (int)ExamState.Finished)
 			{
 				IsReadOnly = true;
 				IsFinishButtonVisible = true; // Only visible for resync
@@ -310,7 +310,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 				if (HasStartedListeningComprehension)
 				{
 					audioPlayer.PlayListeningComprehension();
-					await CreateAndSaveProtocolEntry(ProtocolState.Resumed);
+					await CreateAndSaveProtocolEntry(ProtocolState.Continue);
 					IsPlayingListeningComprehension = true;
 				}
 				else
@@ -326,10 +326,10 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 						HasStartedListeningComprehension = true;
 						await examRepository.IncrementPlayedCount(SelectedExam);
 						UpdateRemainingPlayedCountMessage();
-						await CreateAndSaveProtocolEntry(ProtocolState.Started);
+						await CreateAndSaveProtocolEntry(ProtocolState.Start);
 						// Two Started entries are written: a plain one, and one whose message
 						// carries the new play count.
-						await CreateAndSaveProtocolEntry(ProtocolState.Started, string.Format(AppResources.MessageCount, SelectedExam.PlayedCount));
+						await CreateAndSaveProtocolEntry(ProtocolState.Start, string.Format(AppResources.MessageCount, SelectedExam.PlayedCount));
 						IsPlayingListeningComprehension = true;
 					}
 					else
@@ -399,7 +399,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 			{
 				audioPlayer.PauseListeningComprehension();
 				IsPlayingListeningComprehension = false;
-				await CreateAndSaveProtocolEntry(ProtocolState.Paused);
+				await CreateAndSaveProtocolEntry(ProtocolState.Pause);
 			}
 			catch (Exception ex)
 			{
@@ -426,7 +426,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 				audioPlayer.StopListeningComprehension();
 				ElapsedAudioDuration = 0;
 				InitializePlayer();
-				await CreateAndSaveProtocolEntry(ProtocolState.Stopped);
+				await CreateAndSaveProtocolEntry(ProtocolState.Stop);
 			}
 			catch (Exception ex)
 			{
@@ -448,7 +448,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 			Protocol protocolEntry = new Protocol
 			{
 				ExamID = SelectedExam.ExamID,
-				ExamModule = Module.Written,
+				ExamModule = Module.Listening,
 				ProtocolDate = DateTime.Now,
 				FileName = audioFileHandler.ListeningComprehensionFileName,
 				Username = authenticationService.UserAuthenticationContext.UserPrincipalName,
