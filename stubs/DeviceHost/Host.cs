@@ -21,6 +21,7 @@ namespace DeviceHost
     public sealed class Host
     {
         private static readonly object output = new object();
+        private static Host current;
         private readonly List<Action> actions = new List<Action>();
         private readonly List<BindableObject> inputs = new List<BindableObject>();
         private AlertArguments pendingAlert;
@@ -50,7 +51,13 @@ namespace DeviceHost
             FileSystem.RootDirectory = deviceFolder;
             Share.TargetDirectory = Path.Combine(deviceFolder, "Shared");
             FormsPlatform.Init();
-            var host = new Host();
+            // A host started earlier in the same process (an earlier test) no longer gets the alerts.
+            if (current != null)
+            {
+                MessagingCenter.Unsubscribe<Page, AlertArguments>(current, "Xamarin.SendAlert");
+                MessagingCenter.Unsubscribe<Page, PromptArguments>(current, "Xamarin.SendPrompt");
+            }
+            var host = current = new Host();
             MessagingCenter.Subscribe<Page, AlertArguments>(host, "Xamarin.SendAlert", (page, alert) => host.ShowAlert(alert));
             MessagingCenter.Subscribe<Page, PromptArguments>(host, "Xamarin.SendPrompt", (page, prompt) => host.ShowPrompt(prompt));
             Print($"Device storage: {deviceFolder}; shared files go to {Share.TargetDirectory}");
@@ -280,7 +287,11 @@ namespace DeviceHost
                         text.AppendLine("(busy)");
                     }
                     return;
-                case ItemsView<Cell> _:
+                case ListView listView:
+                    foreach (Cell cell in ((ITemplatedItemsView<Cell>)listView).TemplatedItems)
+                    {
+                        Walk((cell as ViewCell)?.View, text);
+                    }
                     return;
                 case CollectionView list:
                     WalkItems(list, text);

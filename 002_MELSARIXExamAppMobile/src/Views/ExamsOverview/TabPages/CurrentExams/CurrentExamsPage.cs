@@ -629,7 +629,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                 // Every exam in a group shares the same key, so the first ExamStateID is the
                 // group's state. The group is never empty, so FirstOrDefault does not fall back to
                 // 0.
-                currentExams.Insert(this.CurrentExams.Count, new ExamGroup(fetchedExam.Select(g => g.ExamStateID).FirstOrDefault(), fetchedExam.ToList()));
+                currentExams.Insert(currentExams.Count, new ExamGroup(fetchedExam.Select(g => g.ExamStateID).FirstOrDefault(), fetchedExam.ToList()));
             }
 
             // Assigning a new collection raises PropertyChanged for CurrentExams.
