@@ -22,7 +22,7 @@ namespace DeviceHost
 {
     public static class FormsPlatform
     {
-        private static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private static readonly BlockingCollection<(Action Action, bool IsWork)> queue = new BlockingCollection<(Action, bool)>();
         private static readonly HashSet<Timer> timers = new HashSet<Timer>();
         private static Thread mainThread;
         private static List<Page> shown = new List<Page>();
@@ -46,10 +46,15 @@ namespace DeviceHost
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
         }
 
-        public static void BeginInvokeOnMainThread(Action action)
+        public static void BeginInvokeOnMainThread(Action action) => Post(action, true);
+
+        private static void Post(Action action, bool isWork)
         {
-            Interlocked.Increment(ref running);
-            queue.Add(action);
+            if (isWork)
+            {
+                Interlocked.Increment(ref running);
+            }
+            queue.Add((action, isWork));
         }
 
         /// <summary>Blocks until the main thread has had nothing to run for the quiet time.</summary>
@@ -64,7 +69,7 @@ namespace DeviceHost
         private static void RunMainLoop()
         {
             SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
-            foreach (Action action in queue.GetConsumingEnumerable())
+            foreach ((Action action, bool isWork) in queue.GetConsumingEnumerable())
             {
                 try
                 {
@@ -76,8 +81,11 @@ namespace DeviceHost
                     Errors.Enqueue(exception);
                     Console.Error.WriteLine($"Unhandled exception on the main thread: {exception}");
                 }
-                lastWork = DateTime.UtcNow;
-                Interlocked.Decrement(ref running);
+                if (isWork)
+                {
+                    lastWork = DateTime.UtcNow;
+                    Interlocked.Decrement(ref running);
+                }
             }
         }
 
@@ -132,12 +140,28 @@ namespace DeviceHost
 
             public OSAppTheme RequestedTheme => OSAppTheme.Light;
 
-            public void BeginInvokeOnMainThread(Action action) => FormsPlatform.BeginInvokeOnMainThread(action);
+            // A binding that Forms hands over from another thread (e.g. a page's progress loop
+            // updating all along) is no work that WaitIdle waits for, as the ticks are not.
+            public void BeginInvokeOnMainThread(Action action)
+            {
+                if (action.Method.DeclaringType?.FullName?.StartsWith("Xamarin.Forms.BindingExpression") == true)
+                {
+                    queue.Add((action, false));
+                }
+                else
+                {
+                    FormsPlatform.BeginInvokeOnMainThread(action);
+                }
+            }
 
             public void StartTimer(TimeSpan interval, Func<bool> callback)
             {
+                // A timer of less than 50 ms (e.g. a zero interval) ticks every 50 ms, and its ticks
+                // are no work that WaitIdle waits for: it would never be idle.
+                bool isWork = interval >= TimeSpan.FromMilliseconds(50);
+                interval = isWork ? interval : TimeSpan.FromMilliseconds(50);
                 Timer timer = null;
-                timer = new Timer(_ => FormsPlatform.BeginInvokeOnMainThread(() =>
+                timer = new Timer(_ => Post(() =>
                 {
                     if (callback())
                     {
@@ -151,7 +175,7 @@ namespace DeviceHost
                         }
                         timer.Dispose();
                     }
-                }));
+                }, isWork));
                 lock (timers)
                 {
                     timers.Add(timer);

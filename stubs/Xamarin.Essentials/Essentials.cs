@@ -76,8 +76,15 @@ namespace Xamarin.Essentials
     {
         public static string LastUri { get; private set; }
 
+        /// <summary>False plays a device with no app for the uri: opening then fails, as on a phone.</summary>
+        public static bool HasApp { get; set; } = true;
+
         public static Task OpenAsync(string uri)
         {
+            if (!HasApp)
+            {
+                throw new InvalidOperationException($"No app can open {uri}");
+            }
             LastUri = uri;
             Console.WriteLine($"[device] open: {uri}");
             return Task.CompletedTask;

@@ -121,7 +121,7 @@ namespace MELSARIX.ExamApp.Mobile.Resources.Localization
         public static string TimerNotStarted => "The timer has not been started.";
         public static string TimerPage => "Timer";
         public static string TimerRunning => "The timer is running.";
-        public static string TimerWarning => "Less than 5 minutes left.";
+        public static string TimerWarning => "The time left turns red in the last 5 minutes.";
         public static string UpdatingLocalDatabase => "Updating the local database...";
         public static string UploadingExamData => "Uploading the data of exam {0}";
         public static string UploadingExams => "Uploading exams...";
