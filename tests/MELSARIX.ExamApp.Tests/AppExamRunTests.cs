@@ -20,15 +20,10 @@ namespace MELSARIX.ExamApp.Tests
         {
         }
 
-        private IExamRepository Exams => Host.App.Container.Resolve<IExamRepository>();
-
-        private int Count(string text) => Regex.Matches(Printed, Regex.Escape(text)).Count;
-
-        /// <summary>Opens the exam from My exams (its button follows its labels) and declines the flight mode.</summary>
-        private string Open(string number)
+        /// <summary>Opens the exam from My exams and declines the flight mode.</summary>
+        private string OpenExam(string number)
         {
-            string screen = Host.Screen();
-            Do("tap " + Regex.Match(screen.Substring(screen.IndexOf(number)), @"^\[(\d+)\] Button:", RegexOptions.Multiline).Groups[1].Value);
+            Open(number);
             WaitFor("Please switch flight mode on");
             return Do("answer No");
         }
@@ -40,7 +35,7 @@ namespace MELSARIX.ExamApp.Tests
         public async Task ExamDetailsShowTheExamAndManageItsAttendees()
         {
             SignInAndSynchronize();
-            string screen = Open("2027-S01-0001");
+            string screen = OpenExam("2027-S01-0001");
             Assert.Contains("Label: Certificat de langue B1", screen);
             Assert.Matches(@"Label: SCHMIDT Lena\r?\nLabel: 12.04.1998\r?\n\[\d+\] Button: ic_edit.png\r?\n\[\d+\] Button: No-show", screen);
 
@@ -87,9 +82,9 @@ namespace MELSARIX.ExamApp.Tests
                 var attendee = new Attendee { ExamID = "A10001", Name = $"Added{i}", GivenName = "X", PresenceStateID = i == 0 ? (int)PresenceState.NoShow : (int)PresenceState.Present };
                 Assert.True(await attendees.AddAttendee(attendee));
             }
-            Open("2027-S01-0002");
+            OpenExam("2027-S01-0002");
             Do("back");
-            Open("2027-S01-0001");
+            OpenExam("2027-S01-0001");
 
             Tap("Present");
             Tap("Button: Add");
@@ -104,7 +99,7 @@ namespace MELSARIX.ExamApp.Tests
         public async Task WrittenExamPlaysTheListeningComprehensionIntoTheProtocol()
         {
             SignInAndSynchronize();
-            Open("2027-S01-0001");
+            OpenExam("2027-S01-0001");
             Assert.Contains("3 of 3 plays left", Do("tab Listening"));
             Assert.True(File.Exists(Path.Combine(DeviceFolder, "Audio", "ListeningComprehensions", "listeningComprehension_A10001.mp3")));
 
@@ -118,7 +113,7 @@ namespace MELSARIX.ExamApp.Tests
             Assert.Equal("Play 1", protocol[1].Message);
 
             Do("back");
-            Open("2027-S01-0002");
+            OpenExam("2027-S01-0002");
             Assert.Contains("This exam has no listening comprehension.", Do("tab Listening"));
         }
 
@@ -126,7 +121,7 @@ namespace MELSARIX.ExamApp.Tests
         public void ListeningComprehensionPlaysAtMostThreeTimes()
         {
             SignInAndSynchronize();
-            Open("2027-S01-0001");
+            OpenExam("2027-S01-0001");
             Do("tab Listening");
             for (int i = 0; i < 3; i++)
             {
@@ -144,7 +139,7 @@ namespace MELSARIX.ExamApp.Tests
         {
             const string Prompt = "Prompt: Timer: Enter the duration in minutes:";
             SignInAndSynchronize();
-            Open("2027-S01-0001");
+            OpenExam("2027-S01-0001");
             Do("tab Timer");
             Tap("Label: 00:00");
             Do("answer 0");

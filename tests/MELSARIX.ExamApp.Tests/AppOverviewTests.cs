@@ -23,17 +23,6 @@ namespace MELSARIX.ExamApp.Tests
         {
         }
 
-        private IExamRepository Exams => Host.App.Container.Resolve<IExamRepository>();
-
-        private int Count(string text) => Regex.Matches(Printed, Regex.Escape(text)).Count;
-
-        /// <summary>Taps the list item of the exam with the number (its button follows its labels).</summary>
-        private string Open(string number)
-        {
-            string screen = Host.Screen();
-            return Do("tap " + Regex.Match(screen.Substring(screen.IndexOf(number)), @"^\[(\d+)\] Button:", RegexOptions.Multiline).Groups[1].Value);
-        }
-
         private async Task SetState(string examId, ExamState state)
         {
             Exam exam = await Exams.GetExamById(examId);

@@ -32,14 +32,11 @@ namespace MELSARIX.ExamApp.Tests
         private static Task<byte[]> ReadBlob(OralExamFile recording) =>
             new BlobStorageHelper(AzuriteContainers.ConnectionString).ReadBlobAsync("examfiles", recording.ID.ToString("N"));
 
-        /// <summary>Taps the exam's list item (its button follows its labels).</summary>
-        private void Open(string screen) =>
-            Do("tap " + Regex.Match(screen.Substring(screen.IndexOf(Exam)), @"^\[(\d+)\] Button:", RegexOptions.Multiline).Groups[1].Value);
-
         /// <summary>Signs in, synchronizes and opens the exam, leaving flight mode off.</summary>
         private void OpenExam()
         {
-            Open(SignInAndSynchronize());
+            SignInAndSynchronize();
+            Open(Exam);
             WaitFor("switch flight mode on");
             Do("answer No");
         }
@@ -192,7 +189,7 @@ namespace MELSARIX.ExamApp.Tests
             Assert.Contains("Not synchronized", history);
 
             settings.BlobStorageConnectionString = reachable;
-            Open(history);
+            Open(Exam);
             Tap("Synchronize again");
             WaitFor(Finished);
             Assert.Contains("Synchronized on:", Do("tab History"));
@@ -212,7 +209,8 @@ namespace MELSARIX.ExamApp.Tests
             Do("answer OK");
             WaitFor("The exam has been moved to the history");
             Do("answer OK");
-            Open(Do("tab History"));
+            Do("tab History");
+            Open(Exam);
             Tap("Export");
 
             WaitFor($"These recordings are empty and were not exported:{Environment.NewLine}{Exam}.02");

@@ -5,7 +5,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DeviceHost;
+using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using Microsoft.AspNetCore.Builder;
+using Prism.Ioc;
 using Xunit;
 
 namespace MELSARIX.ExamApp.Tests
@@ -78,6 +80,18 @@ namespace MELSARIX.ExamApp.Tests
                 }
                 Assert.True(DateTime.UtcNow < deadline, $"'{text}' did not show. Screen:\n{screen}\nPrinted:\n{Printed}");
             }
+        }
+
+        protected IExamRepository Exams => Host.App.Container.Resolve<IExamRepository>();
+
+        /// <summary>How often the host printed the text since the test began.</summary>
+        protected int Count(string text) => Regex.Matches(Printed, Regex.Escape(text)).Count;
+
+        /// <summary>Taps the list item of the exam with the number (its button follows its labels).</summary>
+        protected string Open(string number)
+        {
+            string screen = Host.Screen();
+            return Do("tap " + Regex.Match(screen.Substring(screen.IndexOf(number)), @"^\[(\d+)\] Button:", RegexOptions.Multiline).Groups[1].Value);
         }
 
         /// <summary>Signs in and synchronizes, so examiner1's exams are on the device.</summary>
