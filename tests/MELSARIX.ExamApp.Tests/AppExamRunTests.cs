@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Attendees;
-using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using Prism.Ioc;
 using Xamarin.Essentials;
 using Xunit;

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
-using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.OralExamFiles;
 using MELSARIX.ExamApp.Mobile.Core.Environment;
 using MELSARIX.Tools.BlobStorage.Library;

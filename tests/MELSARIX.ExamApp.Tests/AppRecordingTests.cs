@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
-using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.OralExamFiles;
 using MELSARIX.ExamApp.Mobile.Core.Environment;
 using MELSARIX.Tools.BlobStorage.Library;
@@ -116,7 +115,7 @@ namespace MELSARIX.ExamApp.Tests
             Tap("ic_play_arrow.png");
             Assert.Contains($"Speaker: recording {Exam}.01 playing", Printed);
             Tap("ic_stop.png");
-            Exam exam = await Host.App.Container.Resolve<IExamRepository>().GetExamById("A10001");
+            Exam exam = await Exams.GetExamById("A10001");
             Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Stop }, exam.ProtocolEntries
                 .Where(entry => entry.ExamModule == Module.Oral).OrderBy(entry => entry.ProtocolDate).Select(entry => (ProtocolState)entry.ProtocolStateID));
 
