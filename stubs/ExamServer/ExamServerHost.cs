@@ -77,6 +77,15 @@ public static class ExamServerHost
         {
             var exams = JsonNode.Parse(File.ReadAllText(dataFile), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }).AsArray();
             var own = new JsonArray(exams.Where(e => (string)e["UserPrincipalName"] == (string)context.Items["account"]).Select(e => e.DeepClone()).ToArray());
+            // An exam received through saveExamDataAsync is reported with the state it was stored in.
+            foreach (var exam in own)
+            {
+                var stored = Path.Combine(store, (string)exam["ExamID"] + ".json");
+                if (File.Exists(stored))
+                {
+                    exam["ExamStateID"] = JsonNode.Parse(File.ReadAllText(stored))["ExamStateID"]?.DeepClone();
+                }
+            }
             return Results.Text(own.ToJsonString(), "application/json");
         });
 

@@ -91,19 +91,20 @@ namespace MELSARIX.ExamApp.Tests
             Assert.All(current, e => Assert.NotEmpty(e.Attendees));
             Assert.Null(await exams.GetExamById("B20001"));
 
-            // A finished exam (state 4) keeps its local attendees; an open one takes the server's.
-            var finished = current.Single(e => e.ExamID == "A10001");
-            finished.ExamStateID = 4;
-            await exams.UpdateExam(finished);
+            // An exam the server has received as finished (state 4) keeps its local attendees; an open one takes the server's.
             var attendees = new AttendeeRepository(NullLogger.Instance, db);
-            foreach (var attendee in current.Select(e => e.Attendees[0]))
+            foreach (var attendee in current.SelectMany(e => e.Attendees))
             {
-                attendee.Name = "Local";
+                attendee.PresenceStateID = 5;
                 await attendees.UpdateAttendee(attendee);
             }
+            var finished = await exams.GetExamById("A10001");
+            finished.ExamStateID = 4;
+            await exams.UpdateExam(finished);
+            await sync.UploadExamAsync(finished);
             await sync.DownloadCurrentExamsAsync(Account);
-            Assert.Equal("Local", (await attendees.GetAttendeeById(finished.Attendees[0].AttendeeID)).Name);
-            Assert.NotEqual("Local", (await attendees.GetAttendeeById(current.Single(e => e.ExamID == "A10002").Attendees[0].AttendeeID)).Name);
+            Assert.All((await exams.GetExamById("A10001")).Attendees, a => Assert.Equal(5, a.PresenceStateID));
+            Assert.All((await exams.GetExamById("A10002")).Attendees, a => Assert.Equal(0, a.PresenceStateID));
 
             await auth.SignOutAsync();
             await Assert.ThrowsAsync<StatusNotOkException>(() => sync.DownloadCurrentExamsAsync(Account));

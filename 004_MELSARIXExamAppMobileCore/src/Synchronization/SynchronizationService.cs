@@ -100,9 +100,9 @@ namespace MELSARIX.ExamApp.Mobile.Core.Synchronization
 
                 foreach (Exam exam in currentExams)
                 {
-                    // Attendees are synchronised only for exams whose local state ID is below 4;
-                    // exams at 4 or above keep their local attendees.
-                    if ((await examRepository.GetExamById(exam.ExamID))?.ExamStateID < 4)
+                    // Attendees are synchronised only for exams whose state ID is below 4; exams
+                    // at 4 or above keep their local attendees.
+                    if (exam.ExamStateID < 4)
                     {
                         await attendeeRepository.SynchronizeAttendees(exam.Attendees);
                     }
