@@ -167,9 +167,10 @@ namespace DeviceHost
             Host.Print("Speaker: listening comprehension stopped");
         }
 
+        /// <summary>The app seeks to the slider's position, in milliseconds like every duration the player gives.</summary>
         public void SeekToSeconds(int seconds)
         {
-            startPosition = seconds * 1000;
+            startPosition = seconds;
             clock.Reset();
         }
 

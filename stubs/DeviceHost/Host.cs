@@ -1,13 +1,15 @@
 // The device host: plays the phone's platform head (an Android phone). It sets up the Forms
 // platform stand-in, hands App the device services, and shows the screen as text: after each
 // command, once nothing more is going on, the page title (tabs, selected one marked), toolbar
-// items, then every visible Label, Button, Entry, CheckBox, list item and open dialog in order,
+// items, then every visible Label, Button, Entry, DatePicker, CheckBox, Slider, list item and open dialog in order,
 // each element that can be used numbered. Alerts, prompts and toasts are printed when they come.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using MELSARIX.ExamApp.Mobile;
@@ -24,6 +26,8 @@ namespace DeviceHost
         private static Host current;
         private readonly List<Action> actions = new List<Action>();
         private readonly List<BindableObject> inputs = new List<BindableObject>();
+        // The view made for each item of a list, kept while the item is in the list, as a renderer keeps it.
+        private readonly ConditionalWeakTable<CollectionView, Dictionary<object, View>> itemViews = new ConditionalWeakTable<CollectionView, Dictionary<object, View>>();
         private AlertArguments pendingAlert;
         private PromptArguments pendingPrompt;
 
@@ -74,6 +78,7 @@ namespace DeviceHost
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is InvalidOperationException || e is IndexOutOfRangeException)
             {
+                Print($"Error: {e.Message}");
                 return $"Error: {e.Message}";
             }
         }
@@ -86,13 +91,38 @@ namespace DeviceHost
             switch (verb)
             {
                 case "tap":
-                    Run(actions[Number(words) - 1]);
+                    Run(Element(actions, words, "tap"));
                     break;
                 case "type":
-                    Run(() => inputs[Number(words) - 1].SetValue(Entry.TextProperty, words.Length > 2 ? words[2] : ""));
+                    BindableObject input = Element(inputs, words, "type into");
+                    string value = words.Length > 2 ? words[2] : "";
+                    Run(() =>
+                    {
+                        if (input is DatePicker datePicker)
+                        {
+                            datePicker.Date = DateTime.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
+                                ? date : throw new FormatException($"'{value}' is no date: type it as YYYY-MM-DD.");
+                        }
+                        else
+                        {
+                            ((Entry)input).Text = value;
+                        }
+                    });
                     break;
                 case "check":
-                    Run(() => ((CheckBox)inputs[Number(words) - 1]).IsChecked ^= true);
+                    var checkBox = (CheckBox)Element(inputs, words, "check");
+                    Run(() => checkBox.IsChecked ^= true);
+                    break;
+                case "slide":
+                    var slider = (Slider)Element(inputs, words, "slide");
+                    double position = double.Parse(words.Length > 2 ? words[2] : "", CultureInfo.InvariantCulture);
+                    // What a finger does: the drag starts, the thumb moves, the drag ends.
+                    Run(() =>
+                    {
+                        ((ISliderController)slider).SendDragStarted();
+                        slider.Value = position;
+                        ((ISliderController)slider).SendDragCompleted();
+                    });
                     break;
                 case "tab":
                     Run(() => SelectTab(rest));
@@ -107,15 +137,25 @@ namespace DeviceHost
                     Connectivity.NetworkAccess = rest == "off" ? NetworkAccess.None : NetworkAccess.Internet;
                     break;
                 case "wait":
-                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)));
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture)));
                     break;
                 default:
-                    return "Commands: tap N, type N text, check N, tab NAME, back, answer TEXT, network on|off, wait SECONDS, quit";
+                    string commands = "Commands: tap N, type N text, type N YYYY-MM-DD (a date), check N, slide N VALUE, tab NAME, back, answer TEXT, network on|off, wait SECONDS, quit";
+                    Print(commands);
+                    return commands;
             }
             return Screen();
         }
 
-        private static int Number(string[] words) => int.Parse(words[1]);
+        /// <summary>The element numbered N on the screen (words[1]), or why there is none.</summary>
+        private static T Element<T>(List<T> elements, string[] words, string what)
+        {
+            if (words.Length < 2 || !int.TryParse(words[1], out int number) || number < 1 || number > elements.Count)
+            {
+                throw new ArgumentException($"There is nothing numbered {(words.Length < 2 ? "" : words[1] + " ")}to {what} on the screen.");
+            }
+            return elements[number - 1];
+        }
 
         private void Run(Action action)
         {
@@ -141,7 +181,7 @@ namespace DeviceHost
         private void ShowAlert(AlertArguments alert)
         {
             pendingAlert = alert;
-            Print($"Alert: {alert.Title}: {alert.Message} [{alert.Accept}]" + (alert.Cancel == null ? "" : $" [{alert.Cancel}]") + " (answer with 'answer TEXT')");
+            Print($"Alert: {alert.Title}: {alert.Message} {string.Join(" ", Buttons(alert).Select(button => $"[{button}]"))} (answer with 'answer TEXT')");
         }
 
         private void ShowPrompt(PromptArguments prompt)
@@ -155,8 +195,15 @@ namespace DeviceHost
             if (pendingAlert != null)
             {
                 AlertArguments alert = pendingAlert;
+                // The accept button answers true, the cancel button false.
+                string button = Buttons(alert).FirstOrDefault(b => string.Equals(text, b, StringComparison.OrdinalIgnoreCase));
+                if (button == null)
+                {
+                    Print($"Error: answer with one of the alert's buttons: {string.Join(", ", Buttons(alert))}");
+                    return;
+                }
                 pendingAlert = null;
-                alert.SetResult(alert.Cancel == null || !string.Equals(text, alert.Cancel, StringComparison.OrdinalIgnoreCase));
+                alert.SetResult(button == alert.Accept);
             }
             else if (pendingPrompt != null)
             {
@@ -164,8 +211,15 @@ namespace DeviceHost
                 pendingPrompt = null;
                 prompt.SetResult(string.Equals(text, prompt.Cancel, StringComparison.OrdinalIgnoreCase) ? null : text);
             }
+            else
+            {
+                Print("Error: no alert or prompt waits for an answer.");
+                return;
+            }
             FormsPlatform.WaitIdle(TimeSpan.FromMilliseconds(400));
         }
+
+        private static IEnumerable<string> Buttons(AlertArguments alert) => new[] { alert.Accept, alert.Cancel }.Where(button => !string.IsNullOrEmpty(button));
 
         private static IReadOnlyList<Page> ModalStack => Application.Current.MainPage.Navigation.ModalStack;
 
@@ -278,8 +332,13 @@ namespace DeviceHost
                     inputs.Add(checkBox);
                     text.AppendLine($"<{inputs.Count}> CheckBox: {(checkBox.IsChecked ? "[x]" : "[ ]")}" + (checkBox.IsEnabled ? "" : " (disabled)"));
                     return;
+                case DatePicker datePicker:
+                    inputs.Add(datePicker);
+                    text.AppendLine($"<{inputs.Count}> Date: {datePicker.Date.ToString(datePicker.Format, CultureInfo.InvariantCulture)}" + (datePicker.IsEnabled ? "" : " (disabled)"));
+                    return;
                 case Slider slider:
-                    text.AppendLine($"Slider: {slider.Value:0} of {slider.Maximum:0}");
+                    inputs.Add(slider);
+                    text.AppendLine($"<{inputs.Count}> Slider: {slider.Value:0} of {slider.Maximum:0}" + (slider.IsEnabled ? "" : " (disabled)"));
                     return;
                 case ActivityIndicator indicator:
                     if (indicator.IsRunning)
@@ -319,15 +378,18 @@ namespace DeviceHost
             }
         }
 
-        /// <summary>The items of a list, each made from its template as a renderer would make it.</summary>
+        /// <summary>The items of a list, each with the view made from its template when it first showed,
+        /// as a renderer makes it once and keeps it while the item is in the list.</summary>
         private void WalkItems(CollectionView list, StringBuilder text)
         {
+            Dictionary<object, View> made = itemViews.GetValue(list, _ => new Dictionary<object, View>(ReferenceEqualityComparer.Instance));
+            var shown = new Dictionary<object, View>(ReferenceEqualityComparer.Instance);
             IEnumerable groups = list.IsGrouped ? list.ItemsSource : new[] { list.ItemsSource };
             foreach (object group in groups ?? Enumerable.Empty<object>())
             {
                 if (list.IsGrouped)
                 {
-                    WalkTemplate(list, list.GroupHeaderTemplate, group, text);
+                    WalkTemplate(list, list.GroupHeaderTemplate, group, text, made, shown);
                 }
                 foreach (object item in (IEnumerable)group ?? Enumerable.Empty<object>())
                 {
@@ -335,25 +397,37 @@ namespace DeviceHost
                     {
                         Add(text, "Item:", () => list.SelectedItem = item);
                     }
-                    WalkTemplate(list, list.ItemTemplate, item, text);
+                    WalkTemplate(list, list.ItemTemplate, item, text, made, shown);
                 }
             }
+            // A view whose item has left the list is let go, no longer bound to it.
+            foreach (View gone in made.Values.Except(shown.Values))
+            {
+                gone.BindingContext = null;
+                gone.Parent = null;
+            }
+            itemViews.AddOrUpdate(list, shown);
             if (list.ItemsSource == null || !list.ItemsSource.Cast<object>().Any())
             {
                 Walk(list.EmptyView as Element ?? (list.EmptyView is string empty ? new Label { Text = empty } : null), text);
             }
         }
 
-        private void WalkTemplate(CollectionView list, DataTemplate template, object item, StringBuilder text)
+        private void WalkTemplate(CollectionView list, DataTemplate template, object item, StringBuilder text, Dictionary<object, View> made, Dictionary<object, View> shown)
         {
             if (template is DataTemplateSelector selector)
             {
                 template = selector.SelectTemplate(item, list);
             }
-            if (template?.CreateContent() is View view)
+            if (!made.TryGetValue(item, out View view) && template?.CreateContent() is View created)
             {
+                view = created;
                 view.BindingContext = item;
                 view.Parent = list;
+            }
+            if (view != null)
+            {
+                shown[item] = view;
                 Walk(view, text);
             }
             else

@@ -46,12 +46,16 @@ namespace MELSARIX.ExamApp.Tests
             Tap("Button: Add");
             Assert.Contains("Save (disabled)", Do("type 1 Anna"));
             Do("type 2 Weber");
-            Assert.Contains("Label: WEBER Anna", Tap("Save"));
+            Do("type 3 2002-03-04");
+            Assert.Matches(@"Label: WEBER Anna\r?\nLabel: 04.03.2002", Tap("Save"));
             Assert.Contains("Toast: The attendees have been updated.", Printed);
             screen = Tap("ic_edit.png", 4);
             Assert.Contains("<1> Entry (): Anna", screen);
             Assert.Contains("<2> Entry (): Weber", screen);
-            Tap("ic_close.png");
+            Assert.Contains("<3> Date: 04.03.2002", screen);
+            Do("type 3 2002-03-05");
+            Tap("Save");
+            Assert.Equal(new DateTime(2002, 3, 5), (await Exams.GetExamById("A10001")).Attendees.Single(a => a.Name == "Weber").DateOfBirth);
 
             Tap("Paris Nord, 12 rue");
             Assert.StartsWith("http://maps.google.com/?daddr=Centre+d%27examen+Paris+Nord", Launcher.LastUri);

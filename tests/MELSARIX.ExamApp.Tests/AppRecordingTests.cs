@@ -114,9 +114,12 @@ namespace MELSARIX.ExamApp.Tests
             Record(3, 1);
             Tap("ic_play_arrow.png");
             Assert.Contains($"Speaker: recording {Exam}.01 playing", Printed);
+            Assert.Matches(@"Label: 00:0[1-3]\r?\n<1> Slider: [1-3]\d{3} of", Do("wait 2"));
+            Do("slide 1 1000");
+            Assert.Contains($"Speaker: recording {Exam}.01 playing from 1.0 s", Printed);
             Tap("ic_stop.png");
             Exam exam = await Exams.GetExamById("A10001");
-            Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Stop }, exam.ProtocolEntries
+            Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Start, ProtocolState.Stop }, exam.ProtocolEntries
                 .Where(entry => entry.ExamModule == Module.Oral).OrderBy(entry => entry.ProtocolDate).Select(entry => (ProtocolState)entry.ProtocolStateID));
 
             Tap("ic_edit.png");

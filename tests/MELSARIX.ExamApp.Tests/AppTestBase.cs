@@ -49,6 +49,8 @@ namespace MELSARIX.ExamApp.Tests
         protected AppTestBase(ExamServerFixture server)
         {
             Server = server;
+            // Each test starts with a server that has received no exam yet.
+            Array.ForEach(Directory.GetFiles(server.Store), File.Delete);
             logStart = Host.Log.Length;
             Host = Host.Start(DeviceFolder);
             Xamarin.Essentials.Connectivity.NetworkAccess = Xamarin.Essentials.NetworkAccess.Internet;
