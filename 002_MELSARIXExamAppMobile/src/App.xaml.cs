@@ -58,11 +58,13 @@ namespace MELSARIX.ExamApp.Mobile
             await NavigationService.NavigateAsync("NavigationPage/ExamsOverviewMainPage");
         }
 
-        protected override async void RegisterTypes(IContainerRegistry containerRegistry)
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
         {
             containerRegistry.RegisterInstance<DbConfiguration>(this.dbConfiguration);
 
-            await AppRegistrations.RegisterTypesAsync(containerRegistry);
+            // Prism goes on to the first navigation once this returns, so the registrations are
+            // waited for (off the main thread, whose queue the wait would block).
+            Task.Run(() => AppRegistrations.RegisterTypesAsync(containerRegistry)).GetAwaiter().GetResult();
         }
 
         private DbConfiguration InitializeDatabase()

@@ -167,10 +167,9 @@ namespace DeviceHost
             Host.Print("Speaker: listening comprehension stopped");
         }
 
-        /// <summary>The app seeks to the slider's position, in milliseconds like every duration the player gives.</summary>
         public void SeekToSeconds(int seconds)
         {
-            startPosition = seconds;
+            startPosition = seconds * 1000;
             clock.Reset();
         }
 

@@ -34,6 +34,18 @@ namespace DeviceHost
 
         public static bool IsMainThread => Thread.CurrentThread == mainThread;
 
+        /// <summary>How many Device timers are running.</summary>
+        public static int TimerCount
+        {
+            get
+            {
+                lock (timers)
+                {
+                    return timers.Count;
+                }
+            }
+        }
+
         public static void Init()
         {
             if (mainThread != null)

@@ -27,6 +27,9 @@ namespace MELSARIX.ExamApp.Tests
             return Do("answer No");
         }
 
+        private static int SecondsLeft(string screen) =>
+            (int)TimeSpan.ParseExact(Regex.Match(screen, @"\[1\] Label: (\d\d:\d\d)").Groups[1].Value, @"mm\:ss", null).TotalSeconds;
+
         private async Task<Protocol[]> Protocol(Module module) =>
             (await Exams.GetExamById("A10001")).ProtocolEntries.Where(p => p.ExamModule == module).OrderBy(p => p.ProtocolDate).ToArray();
 
@@ -107,12 +110,14 @@ namespace MELSARIX.ExamApp.Tests
             Assert.True(File.Exists(Path.Combine(DeviceFolder, "Audio", "ListeningComprehensions", "listeningComprehension_A10001.mp3")));
 
             Assert.Contains("The listening comprehension is playing.", Tap("ic_play_arrow.png"));
+            Do("slide 1 3000");
+            Assert.Contains("Speaker: listening comprehension playing from 3.0 s of 8.0 s", Printed);
             Assert.Contains("The listening comprehension is not playing.", Tap("ic_pause_black.png"));
             Assert.Contains("The listening comprehension is playing.", Tap("ic_play_arrow.png"));
             Assert.Contains("2 of 3 plays left", Tap("ic_stop.png"));
             Assert.Contains("Speaker: listening comprehension playing from 0.0 s of 8.0 s", Printed);
             Protocol[] protocol = await Protocol(Module.Listening);
-            Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Start, ProtocolState.Pause, ProtocolState.Continue, ProtocolState.Stop }, protocol.Select(p => p.ProtocolState));
+            Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Start, ProtocolState.Continue, ProtocolState.Pause, ProtocolState.Continue, ProtocolState.Stop }, protocol.Select(p => p.ProtocolState));
             Assert.Equal("Play 1", protocol[1].Message);
 
             Do("back");
@@ -151,7 +156,11 @@ namespace MELSARIX.ExamApp.Tests
             Assert.Contains("[1] Label: 01:00", Do("answer 1"));
 
             Tap("ic_play_arrow.png");
-            Assert.Contains("The timer is running.", WaitFor("[1] Label: 00:59"));
+            // A second tap before the first tick restarts the countdown; it does not run twice as fast.
+            int before = SecondsLeft(Tap("ic_play_arrow.png"));
+            string screen = Do("wait 4");
+            Assert.InRange(before - SecondsLeft(screen), 1, 5);
+            Assert.Contains("The timer is running.", screen);
             Assert.Contains("The timer has not been started.", Tap("ic_stop.png"));
 
             Tap("ic_play_arrow.png");
@@ -163,8 +172,8 @@ namespace MELSARIX.ExamApp.Tests
             WaitFor("Speaker: alarm", 70);
             Do("wait 1");
             Protocol[] protocol = await Protocol(Module.Timer);
-            Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Stop, ProtocolState.Start, ProtocolState.Stop }, protocol.Select(p => p.ProtocolState));
-            Assert.Equal("Timer with duration 60s stopped at time 0s.", protocol[3].Message);
+            Assert.Equal(new[] { ProtocolState.Start, ProtocolState.Start, ProtocolState.Stop, ProtocolState.Start, ProtocolState.Stop }, protocol.Select(p => p.ProtocolState));
+            Assert.Equal("Timer with duration 60s stopped at time 0s.", protocol[4].Message);
         }
     }
 }

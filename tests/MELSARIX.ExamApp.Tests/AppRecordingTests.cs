@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using DeviceHost;
 using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.OralExamFiles;
@@ -87,6 +88,7 @@ namespace MELSARIX.ExamApp.Tests
             Do("type 2 Weber");
             Tap("Save");
             Do("tab Recordings");
+            int timers = FormsPlatform.TimerCount;
             Tap("ic_add.png");
             Tap("Select");
             Enumerable.Range(1, 5).ToList().ForEach(place => Do($"check {place}"));
@@ -98,6 +100,8 @@ namespace MELSARIX.ExamApp.Tests
             Tap("ic_keyboard_voice.png");
             Tap("ic_check.png");
             string screen = Do("answer OK");
+            // The modal's clock ends with it.
+            Assert.InRange(FormsPlatform.TimerCount, 0, timers);
 
             long bytes = Directory.GetFiles(Folder(1)).Sum(path => new FileInfo(path).Length);
             Assert.Equal(2, Regex.Matches(Printed, @"Microphone: .* written to").Count);

@@ -276,6 +276,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                     // previous page to show.
                     await NavigateBackWithToastMessage(AppResources.SynchronizeFinishedExamSuccess);
                 }
+                else
+                {
+                    // Caught below like an upload error, so the waiting dialog closes and the page
+                    // is left.
+                    throw new Exception("Failed to update exam in local database.");
+                }
             }
             catch (Exception ex)
             {

@@ -420,8 +420,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
         public override async void Destroy()
         {
             // Unhooked first so a pending 30-second tick cannot cache audio while the recorder is
-            // being saved or reset.
+            // being saved or reset; the timer itself ends with the modal.
             fragmentCachingTimer.Elapsed -= OralExamFileFragmentCachingTimer_Elapsed;
+            fragmentCachingTimer.Dispose();
 
             bool success = false;
 
@@ -446,7 +447,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
                     // Attendee links are rewritten even when no new audio was recorded, so
                     // selection changes made without recording are still stored.
                     await RemoveDeselectedAttendeesFromOralExamFile();
-                    await AddSelectedAttendeesToOralExamFile(existingOralExamFile.ID);
+                    success &= await AddSelectedAttendeesToOralExamFile(existingOralExamFile.ID);
                 }
                 else if (isDeletingOralExamFile)
                 {
@@ -723,8 +724,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
 
         /// <summary>
         /// Drives the on-screen timer. Device.StartTimer keeps running for as long as the callback
-        /// returns true, and this callback always does. A new loop is started on every start or
-        /// continue.
+        /// returns true, which it does until ResetRecordingState, when the modal is torn down,
+        /// clears HasRecordingStarted. A new loop is started on every start or continue.
         /// </summary>
         private void StartRecordingTimer()
         {
@@ -747,8 +748,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
                     initialTime = TimeSpan.FromMilliseconds(existingOralExamFile.Duration.Value);
                 }
 
-                // Once ResetRecordingState clears this flag, totalTime is no longer updated and
-                // the display stays at its last value.
+                // Once ResetRecordingState clears this flag, totalTime is no longer updated, the
+                // display stays at its last value and the loop ends.
                 if (HasRecordingStarted)
                 {
                     totalTime = initialTime + currentTime;
@@ -756,7 +757,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
 
                 // The "mm" format wraps at one hour, so 61 minutes displays as "01:00".
                 RecordingTime = totalTime.ToString(@"mm\:ss");
-                return true;
+                return HasRecordingStarted;
             });
         }
     }

@@ -261,11 +261,11 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
                 // replaced the collection) is left untouched.
                 AttendeePresenceViewModel attendeePresenceViewModel = Attendees.FirstOrDefault(a => a.Attendee.AttendeeID == selectedAttendee.Attendee.AttendeeID);
 
-                if (attendeePresenceViewModel != null)
+                if (attendeePresenceViewModel != null && attendeePresenceViewModel.IsPresent)
                 {
                     // Marking absent is refused above for an attendee already assigned to an oral
-                    // exam file; the row and TotalAttendees change only after that check and only
-                    // when the row is still in Attendees.
+                    // exam file; the row and TotalAttendees change only after that check, only
+                    // when the row is still in Attendees and only when it was present.
                     dataAccessAttendee.PresenceStateID = 5;
                     attendeePresenceViewModel.Attendee = dataAccessAttendee;
                     attendeePresenceViewModel.IsPresent = false;
@@ -273,8 +273,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
                     await attendeeRepository.UpdateAttendee(attendeePresenceViewModel.Attendee);
                     // TotalAttendees is adjusted in place rather than recounted, so it only stays
                     // equal to the number of present rows while every change goes through these
-                    // two handlers or RefreshAttendees. This handler does not check whether the
-                    // attendee was present, so a repeated tap decrements again.
+                    // two handlers or RefreshAttendees.
                     TotalAttendees--;
                 }
             }
@@ -302,11 +301,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
 
                 AttendeePresenceViewModel attendeePresenceViewModel = Attendees.FirstOrDefault(a => a.Attendee.AttendeeID == selectedAttendee.Attendee.AttendeeID);
 
-                if (attendeePresenceViewModel != null)
+                // An attendee already present is not counted a second time.
+                if (attendeePresenceViewModel != null && !attendeePresenceViewModel.IsPresent)
                 {
-                    // This handler does not check whether the attendee was already present, so a
-                    // repeated tap adds to TotalAttendees a second time and can make the cap trip
-                    // early.
                     dataAccessAttendee.PresenceStateID = 1;
                     attendeePresenceViewModel.Attendee = dataAccessAttendee;
                     attendeePresenceViewModel.IsPresent = true;

@@ -28,6 +28,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
         private Exam selectedExam;
 
         private bool timerIsRunning;
+        // Counts the Device timer loops started; only the latest one may tick.
+        private int timerLoop;
 
         private int timeLeft;
         private bool endTimeVisible;
@@ -246,8 +248,14 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
         {
             if (this.TimeLeft > 0)
             {
+                int loop = ++this.timerLoop;
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                 {
+                    // A later start (a second tap, or a restart before this loop's next tick)
+                    // replaces this loop, so it ends here.
+                    if (loop != this.timerLoop)
+                        return false;
+
                     // The first tick after StartTimer sees TimerIsRunning still false, so it does
                     // not count down. It only sets TimerIsRunning from TimeLeft below, so counting
                     // starts one second later.

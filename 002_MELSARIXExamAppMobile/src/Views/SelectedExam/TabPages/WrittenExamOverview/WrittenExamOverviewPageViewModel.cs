@@ -493,7 +493,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 		public async Task DragStopped()
 		{
 			int continueFrom = (int)ElapsedAudioDurationDouble;
-			audioPlayer.SeekToSeconds(continueFrom);
+			// The slider's position is in milliseconds; the player seeks to whole seconds.
+			audioPlayer.SeekToSeconds(continueFrom / 1000);
 
 			IsDragging = false;
 			ElapsedAudioDuration = continueFrom;
