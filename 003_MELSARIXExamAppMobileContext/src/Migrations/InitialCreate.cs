@@ -39,8 +39,7 @@ namespace MELSARIX.ExamApp.Mobile.Context.Migrations
                     ListeningComprehensionFile = table.Column<byte[]>(nullable: true),
                     Seal = table.Column<string>(nullable: true),
                     UserPrincipalName = table.Column<string>(nullable: true),
-                    ExamStateID = table.Column<int>(nullable: false, defaultValue: 0)
-                        .Annotation("Sqlite:Autoincrement", true),
+                    ExamStateID = table.Column<int>(nullable: false, defaultValue: 0),
                     ExamSynchronized = table.Column<DateTime>(nullable: true)
                 },
                 constraints: table =>
@@ -124,8 +123,7 @@ namespace MELSARIX.ExamApp.Mobile.Context.Migrations
                     DateOfBirth = table.Column<DateTime>(nullable: false),
                     Nationality = table.Column<string>(maxLength: 100, nullable: true),
                     SocialSecurityNumber = table.Column<string>(maxLength: 10, nullable: true),
-                    PresenceStateID = table.Column<int>(nullable: false, defaultValue: 0)
-                        .Annotation("Sqlite:Autoincrement", true),
+                    PresenceStateID = table.Column<int>(nullable: false, defaultValue: 0),
                     OralExamFileID = table.Column<Guid>(nullable: true)
                 },
                 constraints: table =>
