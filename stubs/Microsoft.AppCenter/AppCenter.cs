@@ -37,6 +37,12 @@ namespace Microsoft.AppCenter.Crashes
     {
         public static void TrackError(Exception exception, IDictionary<string, string> properties = null, params ErrorAttachmentLog[] attachments)
         {
+            // Crash reporting records no error without an exception.
+            if (exception == null)
+            {
+                Console.Error.WriteLine("[AppCenter] TrackError refused: the exception is null");
+                return;
+            }
             Console.Error.WriteLine($"[AppCenter] Error {exception?.GetType().Name}: {exception?.Message} {AppCenter.Format(properties)} {string.Join(" ", attachments.Select(a => a?.Text))}");
         }
     }

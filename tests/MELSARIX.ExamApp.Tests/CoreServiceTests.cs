@@ -15,9 +15,11 @@ using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.SynchronizationLogs;
 using MELSARIX.ExamApp.Mobile.Core.Environment;
 using MELSARIX.ExamApp.Mobile.Core.HttpClientProvider;
 using MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling;
+using MELSARIX.ExamApp.Mobile.Core.Logging;
 using MELSARIX.ExamApp.Mobile.Core.Synchronization;
 using MELSARIX.Tools.BlobStorage.Library;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -156,6 +158,26 @@ namespace MELSARIX.ExamApp.Tests
             dataAccess.BlobStorageContainerName = "missingcontainer";
             await Assert.ThrowsAnyAsync<Exception>(() => sync.UploadOralExamFileAsync(file));
             Assert.NotEmpty((await exams.GetExamById("A10001")).ProtocolEntries);
+        }
+
+        [Fact]
+        public void ErrorsAreLoggedToAppCenterWithOrWithoutAnException()
+        {
+            var logger = new AppCenterLoggerProvider().CreateLogger("MELSARIX.ExamApp.Mobile.Core.Synchronization.SynchronizationService");
+            var written = new StringWriter();
+            TextWriter standardError = Console.Error;
+            Console.SetError(written);
+            try
+            {
+                logger.LogError("Failed without an exception.");
+                logger.LogError(new InvalidOperationException("Broken."), "Failed with an exception.");
+            }
+            finally
+            {
+                Console.SetError(standardError);
+            }
+            Assert.Contains("[AppCenter] Event Error LoggerName=SynchronizationService; Message=Failed without an exception.", written.ToString());
+            Assert.Contains("[AppCenter] Error InvalidOperationException: Broken. LoggerName=SynchronizationService; Message=Failed with an exception.", written.ToString());
         }
 
         [Fact]

@@ -41,9 +41,9 @@ namespace MELSARIX.ExamApp.Mobile.Core.Logging
             return;
          }
 
-         // Only Error goes to crash reporting with the exception; every other enabled level,
-         // Critical included, becomes an event named after the level.
-         if (logLevel != LogLevel.Error)
+         // Only an Error with an exception goes to crash reporting, which takes no error without
+         // one; every other entry, Critical included, becomes an event named after the level.
+         if (logLevel != LogLevel.Error || exception == null)
          {
             Analytics.TrackEvent(GetLogLevelString(logLevel), messageParams);
          }

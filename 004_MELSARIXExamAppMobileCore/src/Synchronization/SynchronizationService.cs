@@ -217,13 +217,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.Synchronization
                     string errorMessage = string.IsNullOrWhiteSpace(uploadResultDetails.StatusMessage)
                         ? $"Upload to Azure Blob Storage by BlobStorageHelper failed with return value {uploadResultDetails.Result.ToString().ToUpper()}."
                         : $"Upload to Azure Blob Storage by BlobStorageHelper failed with return value {uploadResultDetails.Result.ToString().ToUpper()}. Error: {uploadResultDetails.StatusMessage}";
-                    await protocolRepository.CreateAndAddProtocolOnError(
-                        oralExamFile.ExamID,
-                        errorMessage,
-                        authenticationService.UserAuthenticationContext.UserPrincipalName,
-                        oralExamFile.Filename);
-                    // This exception is caught below, which writes a second protocol entry with
-                    // the same message.
+                    // Caught below, which writes the protocol entry with this message.
                     throw new Exception(errorMessage);
                 }
 
