@@ -72,7 +72,10 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 {
                     // The hash is computed again on every read. It is lowercase hex with no
                     // dashes, 32 characters for MD5, e.g. "d41d8cd98f00b204e9800998ecf8427e".
-                    return BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(Payload)).Replace("-", "").ToLowerInvariant();
+                    using (var md5 = System.Security.Cryptography.MD5.Create())
+                    {
+                        return BitConverter.ToString(md5.ComputeHash(Payload)).Replace("-", "").ToLowerInvariant();
+                    }
                 }
                 else
                 {

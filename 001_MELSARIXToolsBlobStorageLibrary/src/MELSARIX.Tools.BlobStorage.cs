@@ -39,7 +39,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
             if (string.IsNullOrWhiteSpace(blobStorageConnectionString))
             {
                 string errorText = $"{methodName} - Argument 'blobStorageConnectionString' must be a valid blobItem storage connection string in function '{className}.{methodName}'.";
-                LogException(errorText, "EXITED");
+                LogException(errorText, methodName);
                 throw new ArgumentException(errorText, nameof(blobStorageConnectionString));
             }
             this.blobStorageConnectionString = blobStorageConnectionString;
@@ -51,9 +51,9 @@ namespace MELSARIX.Tools.BlobStorage.Library
         /// <summary>
         /// Method administrating entry logging.
         /// </summary>
-        /// <param name="entry">Log entry.</param>
         /// <param name="methodname">Name of method.</param>
-        private void LogEntry(string entry, string methodname)
+        /// <param name="entry">Log entry.</param>
+        private void LogEntry(string methodname, string entry)
         {
             logger?.Information($"{className}.{methodname} - {entry}");
         }
@@ -118,7 +118,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 if (!containers.Contains(containerName))
                 {
                     string errText = $"{methodName} - A container with the provide name does not exist.";
-                    LogException(errText, "EXITED");
+                    LogException(errText, methodName);
                     throw new ArgumentException(errText, nameof(containerName)); 
                 }
             }
@@ -654,13 +654,14 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 catch (RequestFailedException ex)
                 {
                     // A missing blob is reported as an ArgumentException on 'id'. Other storage
-                    // errors are caught and not rethrown, so the method goes on with whatever the
-                    // stream holds.
+                    // errors are rethrown as they are.
                     if (ex.Status == 404)
                     {
                         LogEntry(methodName, "EXITED");
                         throw new ArgumentException($"Argument 'id' must be a valid blobItem id in function '{className}.{methodName}'.", nameof(id));
                     }
+                    LogEntry(methodName, "EXITED");
+                    throw;
                 }
 
                 // ToArray copies the whole buffer no matter the position, so resetting it does not
@@ -711,12 +712,14 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 catch (RequestFailedException ex)
                 {
                     // A 404 becomes an ArgumentException naming the blob and the container. Other
-                    // RequestFailedException statuses fall through to the code below.
+                    // RequestFailedException statuses are rethrown as they are.
                     if (ex.Status == 404)
                     {
                         LogEntry(methodName, "EXITED");
                         throw new ArgumentException($"The requested blob item with the name '{name}' does not exist in the container '{containerName}'. The error occurred in function '{className}.{methodName}'.", nameof(name));
                     }
+                    LogEntry(methodName, "EXITED");
+                    throw;
                 }
 
                 memoryStream.Position = 0;
@@ -1128,10 +1131,10 @@ namespace MELSARIX.Tools.BlobStorage.Library
             }
             List<BlobRecord> result = new List<BlobRecord>();
 
-            // BlobTraits.All fills in the metadata needed by the filters, and BlobStates.All also
-            // returns snapshots, versions and deleted blobs. One blob can therefore yield several
-            // records with the same Name.
-            foreach (var blobItem in GetBlobContainerClient(containerName).GetBlobs(BlobTraits.All, BlobStates.All))
+            // BlobTraits.All fills in the metadata needed by the filters, and BlobStates.None
+            // leaves out snapshots, versions and deleted blobs, so each current blob yields one
+            // record.
+            foreach (var blobItem in GetBlobContainerClient(containerName).GetBlobs(BlobTraits.All, BlobStates.None))
             {
                 result.Add(new BlobRecord(blobItem.Name, blobItem.Metadata, blobItem.Properties));
             }

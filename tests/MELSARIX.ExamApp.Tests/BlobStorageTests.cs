@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Azure;
+using Azure.Storage.Sas;
 using MELSARIX.Tools.BlobStorage.Library;
 using Xunit;
 
@@ -104,6 +106,7 @@ namespace MELSARIX.ExamApp.Tests
             await helper.AddBlobAsync(listed, "exam-001.zip", Data, "application/zip", new Dictionary<string, string> { ["examid"] = "E1", ["kind"] = "oral" });
             await helper.AddBlobAsync(listed, "exam-002.mp4", Data, "audio/mp4", new Dictionary<string, string> { ["examid"] = "E2", ["kind"] = "oral" });
             await helper.AddBlobAsync(listed, "log.txt", Data, "text/plain", new Dictionary<string, string> { ["examiner"] = "E1" });
+            await helper.GetBlobContainerClient(listed).GetBlobClient("log.txt").CreateSnapshotAsync();
             string Names(string name = null, List<string> mimeTypes = null, Dictionary<string, string> metaData = null) =>
                 string.Join(",", helper.ListBlobs(listed, name: name, mimeTypes: mimeTypes, metaData: metaData).Select(b => b.Name).OrderBy(n => n));
 
@@ -121,6 +124,19 @@ namespace MELSARIX.ExamApp.Tests
             Assert.Equal("exam-001.zip,log.txt", Names(metaData: new Dictionary<string, string> { ["exam*"] = "E1" }));
             Assert.Equal("log.txt", Names(metaData: new Dictionary<string, string> { ["*ner"] = "*" }));
             Assert.Equal("exam-001.zip,exam-002.mp4", Names(metaData: new Dictionary<string, string> { ["*ki*"] = "*ra*" }));
+        }
+
+        [Fact]
+        public async Task ReadBlobAsync_RethrowsStorageErrorsOtherThanAMissingBlob()
+        {
+            var id = Guid.NewGuid();
+            await helper.AddBlobAsync(container, id, Data, "audio/mp4");
+            // A signature that may list the account's containers but not read their blobs.
+            Uri listOnly = helper.GetBlobServiceClient().GenerateAccountSasUri(AccountSasPermissions.List, DateTimeOffset.UtcNow.AddHours(1), AccountSasResourceTypes.All);
+            var reader = new BlobStorageHelper($"BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;SharedAccessSignature={listOnly.Query.TrimStart('?')}");
+
+            Assert.Equal(403, (await Assert.ThrowsAsync<RequestFailedException>(() => reader.ReadBlobAsync(container, id))).Status);
+            Assert.Equal(403, (await Assert.ThrowsAsync<RequestFailedException>(() => reader.ReadBlobAsync(container, id.ToString("N")))).Status);
         }
 
         [Fact]
