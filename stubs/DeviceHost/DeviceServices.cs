@@ -190,7 +190,7 @@ namespace DeviceHost
             return damagedFragmentPaths.Count == 0;
         }
 
-        public void PlayAlarmSoundorVibrate()
+        public void PlayAlarmSoundOrVibrate()
         {
             Vibration.Vibrate(TimeSpan.FromSeconds(2));
             Host.Print("Speaker: alarm");

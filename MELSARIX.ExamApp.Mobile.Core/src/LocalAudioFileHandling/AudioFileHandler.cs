@@ -147,12 +147,12 @@ namespace MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling
             {
                 // leaveOpen is true so the memory stream can still be copied after disposing the
                 // archive, which writes the central directory.
-                using (var ziParchive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
+                using (var zipArchive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
                 {
                     foreach (var path in paths)
                     {
                         var info = new FileInfo(path);
-                        ziParchive.CreateEntryFromFile(info.FullName, info.Name);
+                        zipArchive.CreateEntryFromFile(info.FullName, info.Name);
                     }
                 }
 
@@ -222,11 +222,11 @@ namespace MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling
 
             using (var memoryStream = new MemoryStream())
             {
-                using (var ziParchive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
+                using (var zipArchive = new ZipArchive(memoryStream, ZipArchiveMode.Create, true))
                 {
                     foreach (var oefFile in oralExamFiles)
                     {
-                        using (var entry = ziParchive.CreateEntry(oefFile.Filename, CompressionLevel.Fastest).Open())
+                        using (var entry = zipArchive.CreateEntry(oefFile.Filename, CompressionLevel.Fastest).Open())
                         {
                             using (var writer = new BinaryWriter(entry))
                             {

@@ -31,6 +31,6 @@ namespace MELSARIX.ExamApp.Mobile.PlatformServices
 
         void SeekToSeconds(int seconds);
 
-        void PlayAlarmSoundorVibrate();
+        void PlayAlarmSoundOrVibrate();
     }
 }

@@ -85,7 +85,7 @@ namespace MELSARIX.ExamApp.Mobile.Resources.Localization
         public static string Ok => "OK";
         public static string OralExamFileDeleteFailed => "The recording could not be deleted.";
         public static string OralExamFileDeleteSuccess => "The recording has been deleted.";
-        public static string OralExamFileFragmentesDeleteFailed => "The parts of the recording could not be deleted.";
+        public static string OralExamFileFragmentsDeleteFailed => "The parts of the recording could not be deleted.";
         public static string OralExamFileSuccessfullyAdded => "The recording has been saved.";
         public static string OralExamFileSuccessfullyUpdated => "The recording has been updated.";
         public static string OralExamFilesAreUploading => "Uploading recording {0} of {1}...";

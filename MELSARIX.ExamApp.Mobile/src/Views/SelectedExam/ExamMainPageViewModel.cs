@@ -43,10 +43,10 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
 
         private FinishExamRaisedEvent finishExamRaisedEvent;
         private ResyncExamRaisedEvent resyncExamRaisedEvent;
-        private ShareRaisedEvent shareEventRaised;
+        private ShareRaisedEvent shareRaisedEvent;
         private SubscriptionToken finishExamRaisedSubscriptionToken;
         private SubscriptionToken resyncExamRaisedEventSubscriptionToken;
-        private SubscriptionToken shareEventRaisedSubscriptionToken;
+        private SubscriptionToken shareRaisedEventSubscriptionToken;
 
         public ExamMainPageViewModel(
             ILogger logger,
@@ -87,8 +87,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
             this.resyncExamRaisedEvent = this.eventAggregator.GetEvent<ResyncExamRaisedEvent>();
             this.resyncExamRaisedEventSubscriptionToken = this.resyncExamRaisedEvent.Subscribe(async () => await this.OnResyncExamRaised());
 
-            this.shareEventRaised = this.eventAggregator.GetEvent<ShareRaisedEvent>();
-            this.shareEventRaisedSubscriptionToken = this.shareEventRaised.Subscribe(async () => await this.Share());
+            this.shareRaisedEvent = this.eventAggregator.GetEvent<ShareRaisedEvent>();
+            this.shareRaisedEventSubscriptionToken = this.shareRaisedEvent.Subscribe(async () => await this.Share());
 
             // The flight mode prompt appears only for an exam that is not yet finished and whose
             // access date has been reached. It also appears only while the device is online.
@@ -381,9 +381,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
             {
                 // This is the same instance as selectedExam, not a copy. Assigning OralExamFiles
                 // here replaces the list that the code below reads through selectedExam.
-                Exam exampWithOralExamFiles = selectedExam;
+                Exam examWithOralExamFiles = selectedExam;
                 var oralExamFiles = await this.oralExamFileRepository.GetOralExamFilesByExamIdAsync(selectedExam.ExamID);
-                exampWithOralExamFiles.OralExamFiles = oralExamFiles;
+                examWithOralExamFiles.OralExamFiles = oralExamFiles;
                 foreach (OralExamFile oralExamFile in selectedExam.OralExamFiles)
                 {
                     try
@@ -410,13 +410,13 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                     // The archive is named after the exam number and written to the cache
                     // directory. A file left there by an earlier export with the same name is
                     // overwritten.
-                    string fn = System.IO.Path.Combine(FileSystem.CacheDirectory, filename);
-                    System.IO.File.WriteAllBytes(fn, zippedExamData);
+                    string zipFilePath = System.IO.Path.Combine(FileSystem.CacheDirectory, filename);
+                    System.IO.File.WriteAllBytes(zipFilePath, zippedExamData);
 
                     var shareFileRequest = new ShareFileRequest
                     {
                         Title = this.Title,
-                        File = new ShareFile(fn)
+                        File = new ShareFile(zipFilePath)
                     };
                     await Xamarin.Essentials.Share.RequestAsync(shareFileRequest);
                 }
@@ -460,7 +460,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
         {
             this.finishExamRaisedEvent.Unsubscribe(this.finishExamRaisedSubscriptionToken);
             this.resyncExamRaisedEvent.Unsubscribe(this.resyncExamRaisedEventSubscriptionToken);
-            this.shareEventRaised.Unsubscribe(this.shareEventRaisedSubscriptionToken);
+            this.shareRaisedEvent.Unsubscribe(this.shareRaisedEventSubscriptionToken);
         }
     }
 }

@@ -363,7 +363,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
             }
             catch (Exception e)
             {
-                this.logger.LogError(e, $"Failed to get oral exam file names of old synchronized IEnumerable from local database.");
+                this.logger.LogError(e, $"Failed to get oral exam file names of old synchronized exams from local database.");
                 return new List<string>();
             }
         }
@@ -386,7 +386,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
             }
             catch (Exception e)
             {
-                this.logger.LogError(e, $"Failed to fetch old synchronized IEnumerable from local database.");
+                this.logger.LogError(e, $"Failed to fetch old synchronized exams from local database.");
                 return new List<Exam>();
             }
         }

@@ -191,17 +191,16 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
         {
             Title = AppResources.EditAudioRecording;
 
-            RaisePropertyChanged("IsExistingOralExamFile");
+            RaisePropertyChanged(nameof(IsExistingOralExamFile));
 
-            // The name says milliseconds, but the value holds the whole duration as a TimeSpan.
-            var durationInMilliseconds = TimeSpan.Zero;
+            var duration = TimeSpan.Zero;
             if (IsExistingOralExamFile)
             {
                 // Duration must be set on an existing file; .Value throws if it is null.
-                durationInMilliseconds = TimeSpan.FromMilliseconds(existingOralExamFile.Duration.Value);
+                duration = TimeSpan.FromMilliseconds(existingOralExamFile.Duration.Value);
             }
 
-            RecordingTime = durationInMilliseconds.ToString(@"mm\:ss");
+            RecordingTime = duration.ToString(@"mm\:ss");
 
             foreach (var attendee in existingOralExamFile.Attendees)
             {
@@ -642,9 +641,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.RecordAudio
         {
             try
             {
-                if (!audioPlayer.IsOralExamFilePlayable(oralExamFile.Filename, out var errorZipFilePaths))
+                if (!audioPlayer.IsOralExamFilePlayable(oralExamFile.Filename, out var damagedFragmentPaths))
                 {
-                    audioFileHandler.DeleteOralExamFileFragments(errorZipFilePaths);
+                    audioFileHandler.DeleteOralExamFileFragments(damagedFragmentPaths);
                 }
                 oralExamFile.FragmentsByteSize = audioFileHandler.GetTotalByteSizeOfOralExamFileFragmentsFromDirectory(oralExamFile.Filename);
                 oralExamFile.Duration = audioPlayer.GetTotalOralExamFileDuration(oralExamFile.Filename);

@@ -22,7 +22,7 @@ using Xamarin.Forms.Xaml;
 namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
 {
     /// <summary>
-    /// <see cref="View"/> model for <see cref="CurrentExamsPageXaml"/> page.
+    /// <see cref="View"/> model for <see cref="CurrentExamsPage"/> page.
     /// </summary>
     public class CurrentExamsPageViewModel : ViewModelBase
     {
@@ -373,9 +373,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                 {
                     uploadSuccess = await this.SynchronizePendingExamsToWebApi(finishedExams);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    this.Logger.LogError(ex2, "Failed to synchronize exams on CurrentExamsPage.");
+                    this.Logger.LogError(ex, "Failed to synchronize exams on CurrentExamsPage.");
                 }
 
                 // The progress texts are cleared before the download phase, so text about an

@@ -37,7 +37,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
 
                 // Stacks the full name above the birth date and centres the pair vertically beside
                 // the buttons.
-                var mainHorizontalStackLayout = new StackLayout
+                var mainVerticalStackLayout = new StackLayout
                 {
                     Orientation = StackOrientation.Vertical,
                     VerticalOptions = LayoutOptions.Center,
@@ -55,7 +55,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
                 // part it needs to build the full name.
                 attendeeFullNameLabel.SetBinding(Label.TextProperty, new Binding("Attendee", converter: (IValueConverter)GetStaticResource("AttendeeToFullNameConverter")));
 
-                mainHorizontalStackLayout.Children.Add(attendeeFullNameLabel);
+                mainVerticalStackLayout.Children.Add(attendeeFullNameLabel);
 
                 // Date of birth label
                 var dateOfBirthLabel = new Label
@@ -65,9 +65,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
 
                 dateOfBirthLabel.SetBinding(Label.TextProperty, new Binding("Attendee.DateOfBirth", converter: (IValueConverter)GetStaticResource("DateTimeConverter"), converterParameter: DateTimeFormat.DateOnly));
 
-                mainHorizontalStackLayout.Children.Add(dateOfBirthLabel);
+                mainVerticalStackLayout.Children.Add(dateOfBirthLabel);
 
-                mainStackLayout.Children.Add(mainHorizontalStackLayout);
+                mainStackLayout.Children.Add(mainVerticalStackLayout);
 
                 var editStackLayout = new StackLayout
                 {
@@ -195,17 +195,17 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
                 };
 
                 // No show presence state button
-                var nowShowPresenceStateButton = new Button
+                var noShowPresenceStateButton = new Button
                 {
                     Text = AppResources.PresenceStateNoShow,
                 };
 
                 // Uses the same PageRoot source as the other commands, because the row's context
                 // is the item.
-                nowShowPresenceStateButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.OnNowShowPresenceState", source: PageRoot));
-                nowShowPresenceStateButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+                noShowPresenceStateButton.SetBinding(Button.CommandProperty, new Binding("BindingContext.OnNoShowPresenceState", source: PageRoot));
+                noShowPresenceStateButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
 
-                nowShowPresenceStateButton.Style = new Style(typeof(Button))
+                noShowPresenceStateButton.Style = new Style(typeof(Button))
                 {
                     BasedOn = (Style)GetStaticResource("OutlineButton"),
                     Triggers =
@@ -247,7 +247,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
 
                 // The children are added in display order: edit, then no-show, then open.
                 editStackLayout.Children.Add(editAttendeeButton);
-                editStackLayout.Children.Add(nowShowPresenceStateButton);
+                editStackLayout.Children.Add(noShowPresenceStateButton);
                 editStackLayout.Children.Add(openPresenceStateButton);
                 mainStackLayout.Children.Add(editStackLayout);
 

@@ -35,7 +35,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
         private bool isReadOnly;
         private bool completeButtonVisible;
 
-        private const string AppeMapsUrl = "http://maps.apple.com/?daddr=";
+        private const string AppleMapsUrl = "http://maps.apple.com/?daddr=";
         private const string GoogleMapsUrl = "http://maps.google.com/?daddr=";
         private const string BingMapsUrl = "bingmaps:?q=";
 
@@ -48,7 +48,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             this.toastMessage = toastMessage;
             this.OnAddAttendee = new DelegateCommand(async () => await OnAddAttendee_Execute());
             this.OnEditAttendee = new DelegateCommand<Attendee>(async (selectedAttendee) => await OnEditAttendee_Execute(selectedAttendee));
-            this.OnNowShowPresenceState = new DelegateCommand<AttendeePresenceViewModel>(async (attendeePresenceViewModel) => await OnNowShowPresenceState_Execute(attendeePresenceViewModel));
+            this.OnNoShowPresenceState = new DelegateCommand<AttendeePresenceViewModel>(async (attendeePresenceViewModel) => await OnNoShowPresenceState_Execute(attendeePresenceViewModel));
             this.OnOpenPresenceState = new DelegateCommand<AttendeePresenceViewModel>(async (attendeePresenceViewModel) => await OnOpenPresenceState_Execute(attendeePresenceViewModel));
             this.OnCompleteExam = new DelegateCommand(OnCompleteExam_Execute);
             this.OnEmergencyNumberTapped = new DelegateCommand(() => EmergencyPhoneNumberTapped());
@@ -58,7 +58,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
 
         public DelegateCommand OnAddAttendee { get; set; }
         public DelegateCommand<Attendee> OnEditAttendee { get; set; }
-        public DelegateCommand<AttendeePresenceViewModel> OnNowShowPresenceState { get; set; }
+        public DelegateCommand<AttendeePresenceViewModel> OnNoShowPresenceState { get; set; }
         public DelegateCommand<AttendeePresenceViewModel> OnOpenPresenceState { get; set; }
         public DelegateCommand OnCompleteExam { get; set; }
         public DelegateCommand OnEmergencyNumberTapped { get; set; }
@@ -239,7 +239,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             }
         }
 
-        private async Task OnNowShowPresenceState_Execute(AttendeePresenceViewModel selectedAttendee)
+        private async Task OnNoShowPresenceState_Execute(AttendeePresenceViewModel selectedAttendee)
         {
             if (!IsReadOnly)
             {
@@ -341,7 +341,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             {
                 if (Device.RuntimePlatform == Device.iOS)
                 {
-                    await Launcher.OpenAsync(AppeMapsUrl + HttpUtility.UrlEncode(locationString));
+                    await Launcher.OpenAsync(AppleMapsUrl + HttpUtility.UrlEncode(locationString));
                 }
                 else if (Device.RuntimePlatform == Device.Android)
                 {

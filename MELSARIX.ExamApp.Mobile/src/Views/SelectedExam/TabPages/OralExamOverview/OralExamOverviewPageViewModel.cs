@@ -77,9 +77,9 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
         /// </summary>
         private bool isFullyAccessible;
         /// <summary>
-        /// The access date.
+        /// The access message.
         /// </summary>
-        private string accessDate;
+        private string accessMessage;
         /// <summary>
         /// A value indicating whether this instance is completed.
         /// </summary>
@@ -290,12 +290,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
         }
 
         /// <summary>
-        /// Gets or sets the access date.
+        /// Gets or sets the access message.
         /// </summary>
         public string AccessMessage
         {
-            get { return this.accessDate; }
-            set { this.SetProperty(ref this.accessDate, value); }
+            get { return this.accessMessage; }
+            set { this.SetProperty(ref this.accessMessage, value); }
         }
 
         /// <summary>
@@ -608,7 +608,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
                     catch (Exception e)
                     {
                         this.Logger.LogError(e, "Failed to delete OralExamFileFragmentsDirectory from device.");
-                        this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileFragmentesDeleteFailed);
+                        this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileFragmentsDeleteFailed);
                     }
                         
                     // The list is reloaded after a successful delete even when removing the

@@ -312,12 +312,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
         {
             try
             {
-                audioPlayer.PlayAlarmSoundorVibrate();
+                audioPlayer.PlayAlarmSoundOrVibrate();
                 Vibration.Vibrate(TimeSpan.FromSeconds(1));
             }
-            catch (NotSupportedException examException)
+            catch (NotSupportedException notSupportedException)
             {
-                Console.WriteLine(examException);
+                Console.WriteLine(notSupportedException);
             }
             catch (Exception exception)
             {

@@ -113,8 +113,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 
 		public string AccessMessage
 		{
-			get => accessDate;
-			set => SetProperty(ref accessDate, value);
+			get => accessMessage;
+			set => SetProperty(ref accessMessage, value);
 		}
 
 		public string RemainingPlayedCountMessage
@@ -551,7 +551,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 
 		private bool isPlayingListeningComprehension;
 		private bool hasStartedListeningComprehension;
-		private string accessDate;
+		private string accessMessage;
 		private string listeningComprehensionPath;
 		private bool isReadOnly;
 		private bool isFinishButtonVisible;
