@@ -10,6 +10,7 @@ using MELSARIX.ExamApp.Mobile.Core.Environment;
 using MELSARIX.ExamApp.Mobile.Core.HttpClientProvider;
 using MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling;
 using MELSARIX.ExamApp.Mobile.Core.Logging.Serilog;
+using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using MELSARIX.Tools.BlobStorage.Library;
 using Serilog.Core;
@@ -100,9 +101,9 @@ namespace MELSARIX.ExamApp.Mobile.Core.Synchronization
 
                 foreach (Exam exam in currentExams)
                 {
-                    // Attendees are synchronised only for exams whose state ID is below 4; exams
-                    // at 4 or above keep their local attendees.
-                    if (exam.ExamStateID < 4)
+                    // Attendees are synchronised only for exams not yet Finished; exams
+                    // from Finished on keep their local attendees.
+                    if (exam.ExamStateID < (int)ExamState.Finished)
                     {
                         await attendeeRepository.SynchronizeAttendees(exam.Attendees);
                     }

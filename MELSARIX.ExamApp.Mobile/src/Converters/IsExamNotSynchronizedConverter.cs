@@ -1,12 +1,13 @@
 using System;
 using System.Globalization;
+using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using Xamarin.Forms;
 
 namespace MELSARIX.ExamApp.Mobile.Converters
 {
     /// <summary>
-    /// True for an exam whose ExamStateID is 6; Invert swaps the result so one converter can drive
+    /// True for an exam whose state is NotSynchronized; Invert swaps the result so one converter can drive
     /// both show and hide bindings.
     /// </summary>
     public class IsExamNotSynchronizedConverter : IValueConverter
@@ -20,7 +21,7 @@ namespace MELSARIX.ExamApp.Mobile.Converters
             // mandatory protection against null
             if (exam == null) return false;
 
-            return (exam.ExamStateID == 6) ? !Invert : Invert;
+            return (exam.ExamStateID == (int)ExamState.NotSynchronized) ? !Invert : Invert;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using MELSARIX.ExamApp.Mobile.Context;
+using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling;
 using System;
@@ -37,7 +38,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
 
         #region Public methods
         /// <summary>
-        /// Returns the user's exams in states up to 4, ordered by AccessDate, with attendees, audio
+        /// Returns the user's exams in states up to Finished, ordered by AccessDate, with attendees, audio
         /// files and protocol entries loaded. A database error returns an empty list, which callers
         /// cannot tell apart from having no exams.
         /// </summary>
@@ -51,7 +52,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
                 // comparison depends on the database.
                 var currentExamsFromDatabase = await context.Exams
                     .Where(e => e.UserPrincipalName.Equals(currentUserPrincipalName) &&
-                        e.ExamStateID <= 4)
+                        e.ExamStateID <= (int)ExamState.Finished)
                     .OrderBy(e => e.AccessDate)
                     .ToListAsync();
 
@@ -81,7 +82,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
         }
 
         /// <summary>
-        /// Returns exams in state 5 or 6. Unlike GetCurrentExams, OralExamFiles is not loaded here
+        /// Returns exams in state Synchronized or NotSynchronized. Unlike GetCurrentExams, OralExamFiles is not loaded here
         /// and stays at whatever the entity initializes it to.
         /// </summary>
         public async Task<List<Exam>> GetSynchronizedExams(string currentUserPrincipalName)
@@ -92,7 +93,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
             {
                 var synchronizedExamsFromDatabase = await context.Exams
                     .Where(e => e.UserPrincipalName.Equals(currentUserPrincipalName) &&
-                        (e.ExamStateID == 5 || e.ExamStateID == 6))
+                        (e.ExamStateID == (int)ExamState.Synchronized || e.ExamStateID == (int)ExamState.NotSynchronized))
                     .OrderBy(e => e.AccessDate)
                     .ToListAsync();
 
@@ -171,7 +172,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
                     {
                         // No values of exam that is still in preparation or already written should be overwritten
                         // Only access until value
-                        if (examFromDatabase.ExamStateID < 4)
+                        if (examFromDatabase.ExamStateID < (int)ExamState.Finished)
                         {
                             // SetValues copies scalar properties only. Attendees loaded by the
                             // Include are not replaced by the server's collection.
@@ -376,9 +377,9 @@ namespace MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams
             {
                 // Projects stub Exams holding only ExamID. DeleteRange attaches them by key in its
                 // own context. For example, an exam dated on the 1st qualifies once the 31st has
-                // passed and it is in state 5 or its AccessUntil lies in the past.
+                // passed and it is Synchronized or its AccessUntil lies in the past.
                 return context.Exams.Where(e => e.Date.AddDays(30) < DateTime.Now &&
-                    (e.ExamStateID == 5 || e.AccessUntil < DateTime.Now)).Select(e =>
+                    (e.ExamStateID == (int)ExamState.Synchronized || e.AccessUntil < DateTime.Now)).Select(e =>
                     new Exam
                     {
                         ExamID = e.ExamID

@@ -1,3 +1,4 @@
+using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Attendees;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;
@@ -127,7 +128,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.CreateAttendee
                 GivenName = GivenName,
                 DateOfBirth = DateOfBirth,
                 ExamID = examId,
-                PresenceStateID = 1
+                PresenceStateID = (int)PresenceState.Present
             };
             // The repository result tells the caller whether anything was stored; it is passed
             // back unchanged rather than assumed true.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
 using Microsoft.Extensions.Logging;
+using MELSARIX.ExamApp.Mobile.Context.Enums;
 using MELSARIX.ExamApp.Mobile.Context.Models;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Attendees;
 using MELSARIX.ExamApp.Mobile.Core.DataAccess.Repositories.Exams;
@@ -76,18 +77,18 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             AccessMessage = string.Format(AppResources.AccessToAttendeesWithDateTime, selectedExam.AccessDate.ToString("dd.MM.yyyy"), selectedExam.AccessDate.ToString("HH:mm"));
 
             // Both conditions are needed: full access opens only once AccessDate has passed, and
-            // only while ExamStateID is below 4. Before AccessDate, IsFullyAccessible stays false
+            // only while the exam is not yet Finished. Before AccessDate, IsFullyAccessible stays false
             // and the access-date message remains.
-            if (SelectedExam.ExamStateID < 4 && SelectedExam.AccessDate <= System.DateTime.Now)
+            if (SelectedExam.ExamStateID < (int)ExamState.Finished && SelectedExam.AccessDate <= DateTime.Now)
             {
                 IsFullyAccessible = true;
                 CompleteButtonVisible = true;
             }
 
-            // States of 4 and above make the page read-only. The complete button stays visible but
+            // Finished and later states make the page read-only. The complete button stays visible but
             // switches to resync through CompleteButtonString, and the access-date message is
             // replaced.
-            if (SelectedExam.ExamStateID >= 4)
+            if (SelectedExam.ExamStateID >= (int)ExamState.Finished)
             {
                 IsReadOnly = true;
                 CompleteButtonVisible = true;
@@ -266,7 +267,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
                     // Marking absent is refused above for an attendee already assigned to an oral
                     // exam file; the row and TotalAttendees change only after that check, only
                     // when the row is still in Attendees and only when it was present.
-                    dataAccessAttendee.PresenceStateID = 5;
+                    dataAccessAttendee.PresenceStateID = (int)PresenceState.NoShow;
                     attendeePresenceViewModel.Attendee = dataAccessAttendee;
                     attendeePresenceViewModel.IsPresent = false;
 
@@ -304,7 +305,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
                 // An attendee already present is not counted a second time.
                 if (attendeePresenceViewModel != null && !attendeePresenceViewModel.IsPresent)
                 {
-                    dataAccessAttendee.PresenceStateID = 1;
+                    dataAccessAttendee.PresenceStateID = (int)PresenceState.Present;
                     attendeePresenceViewModel.Attendee = dataAccessAttendee;
                     attendeePresenceViewModel.IsPresent = true;
 

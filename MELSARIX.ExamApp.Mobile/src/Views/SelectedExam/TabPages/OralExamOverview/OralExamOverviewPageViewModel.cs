@@ -185,10 +185,10 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
                         continue;
                     }
 
-                    // From exam state 4 on, the payload stored with the file is unpacked into its
+                    // From Finished on, the payload stored with the file is unpacked into its
                     // fragment directory before sizes are read, so the directory reflects the
                     // stored recording rather than whatever was left on the device.
-                    if (this.selectedExam.ExamStateID >= 4)
+                    if (this.selectedExam.ExamStateID >= (int)ExamState.Finished)
                     {
                         this.audioFileHandler.UnzipOralExamFileFragments(directory, oralExamFile.Payload);
                     }
@@ -243,15 +243,15 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
             // the time the buttons become usable.
             await this.InitDurationAndByteSize();
 
-            // The exam is fully accessible only when it is below state 4 and its access date has
-            // passed; at state 4 or above the page is read-only and the button switches to resync.
-            if (this.selectedExam.ExamStateID < 4 && this.selectedExam.AccessDate <= DateTime.Now)
+            // The exam is fully accessible only when it is not yet Finished and its access date has
+            // passed; from Finished on the page is read-only and the button switches to resync.
+            if (this.selectedExam.ExamStateID < (int)ExamState.Finished && this.selectedExam.AccessDate <= DateTime.Now)
             {
                 this.IsFullyAccessible = true;
                 this.CompleteButtonVisible = true;
             }
 
-            if (this.selectedExam.ExamStateID >= 4)
+            if (this.selectedExam.ExamStateID >= (int)ExamState.Finished)
             {
                 this.IsReadOnly = true;
                 this.CompleteButtonVisible = true;

@@ -70,16 +70,16 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
             // replaced below when the exam is read-only.
             this.AccessMessage = string.Format(AppResources.AccessToExamWithDateTime, this.selectedExam.AccessDate.ToString("dd.MM.yyyy"), this.selectedExam.AccessDate.ToString("HH:mm"));
 
-            // ExamStateID below 4 with access already open shows the timer and the complete
-            // button. From 4 on the screen is read-only, and the button resyncs instead of
+            // A state before Finished with access already open shows the timer and the complete
+            // button. From Finished on the screen is read-only, and the button resyncs instead of
             // finishing.
-            if (this.selectedExam.ExamStateID < 4 && this.selectedExam.AccessDate <= DateTime.Now)
+            if (this.selectedExam.ExamStateID < (int)ExamState.Finished && this.selectedExam.AccessDate <= DateTime.Now)
             {
                 this.IsVisible = true;
                 this.CompleteButtonVisible = true;
             }
             
-            if (this.selectedExam.ExamStateID >= 4)
+            if (this.selectedExam.ExamStateID >= (int)ExamState.Finished)
             {
                 this.IsReadOnly = true;
                 this.AccessMessage = AppResources.TimerNotAvailable;
