@@ -189,7 +189,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
             }
 
             // A resync always starts from Finished. This makes the state check in the upload catch
-            // and the Finished or Failed check after it apply to every resync.
+            // and the Finished or NotSynchronized check after it apply to every resync.
             Exam exam = await examRepository.GetExamById(selectedExam.ExamID);
             exam.ExamStateID = (int)ExamState.Finished;
 
@@ -200,7 +200,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
 
         private async Task SynchronizeExamToWebApi(Exam exam, bool resync = false)
         {
-            // This is set only when the exam was saved as Failed. The outer alert then adds the
+            // This is set only when the exam was saved as NotSynchronized. The outer alert then adds the
             // note that the exam moved to history.
             bool isNotSynchronizedSet = false;
             try
@@ -215,7 +215,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                 }
                 catch (Exception ex)
                 {
-                    // On a failed file upload the exam is persisted as Failed before the error is
+                    // On a failed file upload the exam is persisted as NotSynchronized before the error is
                     // rethrown. This applies to a normal finish, and to a resync whose state is
                     // still Finished.
                     if (!resync || exam.ExamStateID == (int)ExamState.Finished)

@@ -399,7 +399,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                     // successful download.
                     await this.LogSuccessfulSynchronization();
 
-                    // The list is reloaded from the database, which now holds the Completed states
+                    // The list is reloaded from the database, which now holds the Synchronized states
                     // and the newly downloaded exams.
                     await this.FetchExamsFromDatabase();
                 }
@@ -485,7 +485,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                     + string.Format("{0}:{1}{2} {3}", AppResources.ErrorDetails, Environment.NewLine, ex.GetType(), ex.Message),
                     AppResources.Ok);
                 // Rethrowing keeps the original stack trace and skips the oral file uploads and
-                // the Completed update below, so an exam whose data upload failed keeps its
+                // the Synchronized update below, so an exam whose data upload failed keeps its
                 // current state and is offered again on the next sync.
                 ExceptionDispatchInfo.Capture(ex).Throw();
             }
@@ -513,8 +513,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                     {
                         this.Logger.LogError(ex, $"Failed to upload oral exam files for exam {finishedExam.Number} ({finishedExam.ExamID}). Exam is set to state {ExamState.NotSynchronized}.");
 
-                        // A failed recording moves the exam back to InProgress and saves it before
-                        // rethrowing. The Completed update at the end of this method is then never
+                        // A failed recording moves the exam back to NotSynchronized and saves it before
+                        // rethrowing. The Synchronized update at the end of this method is then never
                         // reached, so the exam is not closed with a recording still unsent.
                         finishedExam.ExamStateID = (int)ExamState.NotSynchronized;
                         await this.examRepository.UpdateExam(finishedExam);

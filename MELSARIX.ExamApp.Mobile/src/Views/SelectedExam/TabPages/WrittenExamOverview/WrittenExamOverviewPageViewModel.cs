@@ -216,8 +216,8 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 		#region Lifecycle Methods
 
 		/// <summary>
-		/// The order here matters. Playback is prepared only for an open exam (not yet submitted
-		/// and access time reached). The submitted check comes last so the read-only state and its
+		/// The order here matters. Playback is prepared only for an open exam (not yet finished
+		/// and access time reached). The finished check comes last so the read-only state and its
 		/// message override the access date text set above.
 		/// </summary>
 		public override void Initialize(INavigationParameters parameters)
@@ -230,7 +230,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 			AccessMessage = string.Format(AppResources.AccessToExamWithDateTime, SelectedExam.AccessDate.ToString("dd.MM.yyyy"), SelectedExam.AccessDate.ToString("HH:mm"));
 			UpdateRemainingPlayedCountMessage();
 
-			// Both conditions are needed. A submitted exam never unlocks, and an unsubmitted one
+			// Both conditions are needed. A finished exam never unlocks, and an unfinished one
 			// stays locked until its access time.
 			if (SelectedExam.ExamStateID < (int)ExamState.Finished && SelectedExam.AccessDate <= DateTime.Now)
 			{
@@ -264,7 +264,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 		}
 
 		/// <summary>
-		/// Leaving the page stops any started playback, which logs a Stopped entry, and cancels the
+		/// Leaving the page stops any started playback, which logs a Stop entry, and cancels the
 		/// duration loop. OnAppearing starts a new loop with a fresh token.
 		/// </summary>
 		public async void OnDisappearing()
@@ -327,7 +327,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 						await examRepository.IncrementPlayedCount(SelectedExam);
 						UpdateRemainingPlayedCountMessage();
 						await CreateAndSaveProtocolEntry(ProtocolState.Start);
-						// Two Started entries are written: a plain one, and one whose message
+						// Two Start entries are written: a plain one, and one whose message
 						// carries the new play count.
 						await CreateAndSaveProtocolEntry(ProtocolState.Start, string.Format(AppResources.MessageCount, SelectedExam.PlayedCount));
 						IsPlayingListeningComprehension = true;
@@ -504,7 +504,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.WrittenExamOvervie
 				WasPlaying = false;
 
 				// Resuming goes through the Play handler. Since HasStartedListeningComprehension
-				// is still set, it logs Resumed and does not count as a new play.
+				// is still set, it logs Continue and does not count as a new play.
 				if (IsFullyAccessible && HasListeningComprehension)
 				{
 					await OnPressPlayButton_Execute();
