@@ -13,7 +13,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
 
         public IDictionary<string, string> MetaData { get; private set; }
 
-        public Azure.Storage.Blobs.Models.BlobItemProperties BlobItemProperties { get; private set; }
+        public BlobItemProperties BlobItemProperties { get; private set; }
 
         public BlobRecord(string name, IDictionary<string, string> metaData, BlobItemProperties blobItemProperties)
         {

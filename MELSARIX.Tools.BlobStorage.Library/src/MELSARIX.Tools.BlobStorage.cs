@@ -99,7 +99,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
         /// <returns>A new instance of the BlobContainerClient class.</returns>
         public BlobContainerClient GetBlobContainerClient(string containerName)
         {
-            string methodName = "BlobContainerClient";
+            string methodName = nameof(GetBlobContainerClient);
             LogEntry(methodName, "ENTERED");
 
             if (string.IsNullOrWhiteSpace(containerName))
@@ -408,9 +408,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
             string methodName = nameof(AddBlobAsync);
             LogEntry(methodName, "ENTERED");
 
-            bool result = false;
-
-            (result, _) = await AddBlobDetailAsync(containerName, id.ToString("N"), data, mimeType, metaData).ConfigureAwait(false);
+            (bool result, _) = await AddBlobDetailAsync(containerName, id.ToString("N"), data, mimeType, metaData).ConfigureAwait(false);
 
             LogEntry(methodName, "EXITED");
             return result;
@@ -463,7 +461,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
             // too, but CheckBlobAsync, DeleteBlobAsync and GetMetaData use the name as given.
             BlockBlobClient blobClient = GetBlobContainerClient(containerName).GetBlockBlobClient(name.Trim());
 
-            Azure.Storage.Blobs.Models.BlobUploadOptions options = GetUploadOptions();
+            BlobUploadOptions options = GetUploadOptions();
             // Caller metadata is copied into a fresh dictionary. A duplicate key cannot occur
             // here, because the source is itself a dictionary.
             if (metaData != null && metaData.Count > 0)
@@ -487,7 +485,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
             catch (Exception ex)
             {
                 string errorText = $"Error on uploading blob file in function '{className}.{methodName}'.";
-                errorText += $"{"\r\n"}{GetExceptionDetailText(ex, "ex")}";
+                errorText += $"\r\n{GetExceptionDetailText(ex, "ex")}";
                 LogException(errorText, methodName);
                 LogEntry(methodName, "EXITED");
                 return false;
@@ -551,7 +549,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
 
             BlockBlobClient blobClient = GetBlobContainerClient(containerName).GetBlockBlobClient(name.Trim());
 
-            Azure.Storage.Blobs.Models.BlobUploadOptions options = GetUploadOptions();
+            BlobUploadOptions options = GetUploadOptions();
             if (metaData != null && metaData.Count > 0)
             {
                 foreach (string key in metaData.Keys)
@@ -572,7 +570,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
             catch (Exception ex)
             {
                 string errorText = $"Error on uploading blob file in function '{className}.{methodName}'.";
-                errorText += $"{"\r\n"}{GetExceptionDetailText(ex, "ex")}";
+                errorText += $"\r\n{GetExceptionDetailText(ex, "ex")}";
                 LogException(errorText, methodName);
                 LogEntry(methodName, "EXITED");
                 // On failure the text holds the message, stack trace, exception data and inner
@@ -667,7 +665,7 @@ namespace MELSARIX.Tools.BlobStorage.Library
                 // ToArray copies the whole buffer no matter the position, so resetting it does not
                 // change the result.
                 memoryStream.Position = 0;
-                data = memoryStream.ToArray(); ;
+                data = memoryStream.ToArray();
                 memoryStream.Close();
             }
 

@@ -90,7 +90,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.Logging
             // None never gets here because Log filters it out first.
             default:
             {
-               throw new ArgumentOutOfRangeException("logLevel");
+               throw new ArgumentOutOfRangeException(nameof(logLevel));
             }
          }
       }

@@ -255,7 +255,7 @@ namespace MELSARIX.ExamApp.Mobile.Core.Synchronization
             {
                 // The directory name is the file name with ".zip" removed, e.g. "abc.zip" gives
                 // "abc".
-                var oralExamFileFragmentsDirectoryName = oralExamFile.Filename.Replace(".zip", "") ?? "";
+                var oralExamFileFragmentsDirectoryName = oralExamFile.Filename.Replace(".zip", "");
                 var fi = audioFileHandler.ZipOralExamFileFragmentsDirectory(oralExamFile.Filename.Replace(".zip", ""));
                 // The file name is replaced with the name of the zip file, even when that file
                 // does not exist.

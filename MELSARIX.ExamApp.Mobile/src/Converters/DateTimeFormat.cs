@@ -1,7 +1,3 @@
-using System;
-using MELSARIX.ExamApp.Mobile.Constants;
-using Xamarin.Forms;
-
 namespace MELSARIX.ExamApp.Mobile.Converters
 {
     /// <summary>

@@ -70,7 +70,6 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
             this.oralExamFileRepository = oralExamFileRepository;
             this.synchronizationService = synchronizationService;
             this.audioFileHandler = audioFileHandler;
-            this.eventAggregator = eventAggregator;
             this.airPlaneMode = airPlaneMode;
             this.toastMessage = toastMessage;
         }
@@ -241,7 +240,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
 
                     // A resync keeps the first synchronization time and fills it in only when none
                     // was recorded.
-                    if ((exam.ExamSynchronized == null))
+                    if (exam.ExamSynchronized == null)
                     {
                         exam.ExamSynchronized = DateTime.Now;
                     }
@@ -320,7 +319,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
                 AppResources.Cancel);
         }
 
-        private async Task UploadOralExamFiles(System.Collections.Generic.List<OralExamFile> oralExamFiles, bool resync = false)
+        private async Task UploadOralExamFiles(List<OralExamFile> oralExamFiles, bool resync = false)
         {
             // Files upload one at a time in list order. The first failure stops the loop, so later
             // files are not attempted.
@@ -367,7 +366,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam
             {
                 await pageDialogService.DisplayAlertAsync(
                     AppResources.FinishExamNotPossible,
-                    string.Format(AppResources.NoProtocolEntriesFound),
+                    AppResources.NoProtocolEntriesFound,
                     AppResources.Ok);
                 return false;
             }

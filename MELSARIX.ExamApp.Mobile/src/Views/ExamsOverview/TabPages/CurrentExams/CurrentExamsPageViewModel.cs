@@ -140,7 +140,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
             {
                 // The value is true both for a null collection and for a collection with no
                 // groups.
-                return this.CurrentExams == null || (this.CurrentExams != null && this.CurrentExams.Count == 0);
+                return this.CurrentExams == null || this.CurrentExams.Count == 0;
             }
         }
 
@@ -629,12 +629,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
                 // Every exam in a group shares the same key, so the first ExamStateID is the
                 // group's state. The group is never empty, so FirstOrDefault does not fall back to
                 // 0.
-                currentExams.Insert(currentExams.Count, new ExamGroup(fetchedExam.Select(g => g.ExamStateID).FirstOrDefault(), fetchedExam.ToList()));
+                currentExams.Add(new ExamGroup(fetchedExam.Select(g => g.ExamStateID).FirstOrDefault(), fetchedExam.ToList()));
             }
 
             // Assigning a new collection raises PropertyChanged for CurrentExams.
             // IsCurrentExamsEmpty is computed, so it has to be raised separately on the next line.
-            this.CurrentExams = new ObservableCollection<ExamGroup>(currentExams);
+            this.CurrentExams = currentExams;
             this.RaisePropertyChanged(nameof(this.IsCurrentExamsEmpty));
         }
 

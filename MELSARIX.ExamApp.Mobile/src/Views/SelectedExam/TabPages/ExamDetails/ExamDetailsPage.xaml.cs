@@ -16,14 +16,14 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             // Must run first: builds XAML elements and named references like
             // EmergencyPhoneNumberLabel.
             InitializeComponent();
-            BindableLayout.SetItemTemplate(AttendeeList, (DataTemplate)LoadDataTemplate());
+            BindableLayout.SetItemTemplate(AttendeeList, LoadDataTemplate());
         }
 
         /// <summary>
         /// Load data template
         /// </summary>
         /// <returns>Return data template</returns>
-        private object LoadDataTemplate()
+        private DataTemplate LoadDataTemplate()
         {
             // Called once per row, so each row gets its own views. Bindings without an explicit
             // source resolve against that row's item.

@@ -104,7 +104,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.ExamDetails
             // Either flag from the returning attendee form triggers a reload. The exam is fetched
             // again by its ID so that RefreshAttendees rebuilds the rows and the present count
             // from stored data instead of the copy passed in Initialize.
-            if ((haveAttendeesChanged || hasAttendeeBeenAdded))
+            if (haveAttendeesChanged || hasAttendeeBeenAdded)
             {
                 toastMessage.Show(AppResources.AttendeesUpdateSuccessful);
                 SelectedExam = await examRepository.GetExamById(selectedExam.ExamID);

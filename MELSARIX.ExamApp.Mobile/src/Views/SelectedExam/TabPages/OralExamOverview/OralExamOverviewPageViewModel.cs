@@ -12,6 +12,7 @@ using MELSARIX.ExamApp.Mobile.PlatformServices;
 using MELSARIX.ExamApp.Mobile.Core.LocalAudioFileHandling;
 using MELSARIX.ExamApp.Mobile.Events;
 using MELSARIX.ExamApp.Mobile.Resources.Localization;
+using Prism.AppModel;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Navigation;
@@ -22,7 +23,7 @@ using MELSARIX.ExamApp.Mobile.Context.Enums;
 
 namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
 {
-    public class OralExamOverviewPageViewModel : ViewModelBase, Prism.AppModel.IPageLifecycleAware
+    public class OralExamOverviewPageViewModel : ViewModelBase, IPageLifecycleAware
     {
         /// <summary>
         /// The navigation service
@@ -267,15 +268,15 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
 
             if (fileAdded)
             {
-                this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileSuccessfullyAdded);
+                this.toastMessage.Show(AppResources.OralExamFileSuccessfullyAdded);
             }
             else if (fileUpdated)
             {
-                this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileSuccessfullyUpdated);
+                this.toastMessage.Show(AppResources.OralExamFileSuccessfullyUpdated);
             }
             else if(fileDeleted)
             {
-                this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileDeleteSuccess);
+                this.toastMessage.Show(AppResources.OralExamFileDeleteSuccess);
             }
 
             // When the previous page hands over a semaphore, the refresh waits until that page
@@ -346,7 +347,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
         /// <summary>
         /// Gets a value indicating whether this instance is oral exam files empty.
         /// </summary>
-        public bool IsOralExamFilesEmpty => this.OralExamFiles == null || (this.OralExamFiles != null && this.OralExamFiles.Count == 0);
+        public bool IsOralExamFilesEmpty => this.OralExamFiles == null || this.OralExamFiles.Count == 0;
 
         /// <summary>
         /// Gets or sets the on open record audio modal.
@@ -448,7 +449,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
             // not playing so no play state stays set.
             if (audioFile?.Duration == null || audioFile.Duration <= 0)
             {
-                this.toastMessage.Show(Mobile.Resources.Localization.AppResources.AudioRecordingDamaged + " " + Mobile.Resources.Localization.AppResources.PlayingNotPossible);
+                this.toastMessage.Show(AppResources.AudioRecordingDamaged + " " + AppResources.PlayingNotPossible);
                 this.OralExamFiles?.ForEach(file => file.IsPlaying = false);
                 return;
             }
@@ -541,12 +542,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
                 else
                 {
                     return audioFile.IsPlaying is true;
-                };
+                }
             };
 
             // On UWP the timer is a Task.Delay loop on a background task rather than
             // Device.StartTimer; the loop only ends when cancellation is requested.
-            if(Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.UWP)
+            if(Device.RuntimePlatform == Device.UWP)
             {
                 _ = Task.Run(async () => {
                     while (true)
@@ -603,12 +604,12 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
                     try
                     {
                         this.audioFileHandler.DeleteOralExamFileFragmentsDirectory(oralExamFile.Filename);
-                        this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileDeleteSuccess);
+                        this.toastMessage.Show(AppResources.OralExamFileDeleteSuccess);
                     }
                     catch (Exception e)
                     {
                         this.Logger.LogError(e, "Failed to delete OralExamFileFragmentsDirectory from device.");
-                        this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileFragmentsDeleteFailed);
+                        this.toastMessage.Show(AppResources.OralExamFileFragmentsDeleteFailed);
                     }
                         
                     // The list is reloaded after a successful delete even when removing the
@@ -618,7 +619,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
                 }
                 else
                 {
-                    this.toastMessage.Show(Mobile.Resources.Localization.AppResources.OralExamFileDeleteFailed);
+                    this.toastMessage.Show(AppResources.OralExamFileDeleteFailed);
                 }
             }
         }
@@ -718,7 +719,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.OralExamOverview
             var protocol = new Protocol
             {
                 ExamID = oralExamFile.ExamID,
-                ExamModule = Context.Enums.Module.Oral,
+                ExamModule = Module.Oral,
                 ProtocolDate = DateTime.Now,
                 FileName = oralExamFile.Filename,
                 Username = authenticationService.UserAuthenticationContext.UserPrincipalName,

@@ -134,7 +134,7 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
         /// <summary>
         /// Shows the warning only while time is positive and below five minutes (300000 ms).
         /// </summary>
-        public bool IsLessThan5minLeft => this.TimeLeft > 0 && this.TimeLeft < 3 * 100 * 1000;
+        public bool IsLessThan5minLeft => this.TimeLeft > 0 && this.TimeLeft < 5 * 60 * 1000;
 
         public string StartTime
         {
@@ -261,10 +261,10 @@ namespace MELSARIX.ExamApp.Mobile.Views.SelectedExam.TabPages.Timer
                     // starts one second later.
                     if (TimerIsRunning)
                     {
-                        // 3 * 100 * 1000 ms is 300000 ms, i.e. five minutes. The equality check
+                        // 5 * 60 * 1000 ms is 300000 ms, i.e. five minutes. The equality check
                         // only fires because TimeLeft starts as whole minutes and drops in steps
                         // of 1000, so it always lands on this value.
-                        if (this.TimeLeft == 3 * 100 * 1000)
+                        if (this.TimeLeft == 5 * 60 * 1000)
                             this.StartTimerSignal();
 
                         if (this.TimeLeft > 0)
