@@ -135,13 +135,13 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.CreateAttendee
             bool hasAttendeesChanged = await attendeeRepository.AddAttendee(newAttendee);
 
             // Navigation parameters to transfer to the next page
-            var p = new NavigationParameters();
-            p.Add("haveAttendeesChanged", hasAttendeesChanged);
+            var navigationParameters = new NavigationParameters();
+            navigationParameters.Add("haveAttendeesChanged", hasAttendeesChanged);
             // On add, both keys carry the same value, so the previous page can tell an addition
             // apart from an edit, which only sends "haveAttendeesChanged".
-            p.Add("hasAttendeeBeenAdded", hasAttendeesChanged);
+            navigationParameters.Add("hasAttendeeBeenAdded", hasAttendeesChanged);
 
-            await navigationService.GoBackAsync(p, useModalNavigation: true, animated: true);
+            await navigationService.GoBackAsync(navigationParameters, useModalNavigation: true, animated: true);
         }
 
         private async Task OnUpdateAttendee_Execute()
@@ -154,10 +154,10 @@ namespace MELSARIX.ExamApp.Mobile.Views.Modals.CreateAttendee
             bool hasAttendeesChanged = await attendeeRepository.UpdateAttendee(selectedAttendee);
 
             // Navigation parameters to transfer to the next page
-            var p = new NavigationParameters();
-            p.Add("haveAttendeesChanged", hasAttendeesChanged);
+            var navigationParameters = new NavigationParameters();
+            navigationParameters.Add("haveAttendeesChanged", hasAttendeesChanged);
 
-            await navigationService.GoBackAsync(p, useModalNavigation: true, animated: true);
+            await navigationService.GoBackAsync(navigationParameters, useModalNavigation: true, animated: true);
         }
 
         /// <summary>

@@ -334,10 +334,10 @@ namespace MELSARIX.ExamApp.Mobile.Views.ExamsOverview.TabPages.CurrentExams
 
         private async Task OnExamSelected_Execute(Exam selectedExam)
         {
-            NavigationParameters exam = new NavigationParameters();
-            exam.Add("selectedExam", selectedExam);
+            NavigationParameters navigationParameters = new NavigationParameters();
+            navigationParameters.Add("selectedExam", selectedExam);
 
-            await this.navigationService.NavigateAsync("ExamMainPage", exam);
+            await this.navigationService.NavigateAsync("ExamMainPage", navigationParameters);
         }
 
         private async Task OnSignInUser_ExecuteAsync()
